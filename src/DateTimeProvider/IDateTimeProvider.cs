@@ -1,0 +1,10 @@
+namespace Telvalor.Techno.DateTimeProvider
+{
+    public interface IDateTimeProvider
+    {
+        /// <summary>
+        /// Always expected to return UTC time.
+        /// </summary>
+        DateTime GetUtcDateTime();
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using FluentValidation;
+
+namespace Telvalor.Techno.Handler.LimitAlarm;
+
+/// <summary>
+/// Persisted per handler, with one independent Level for each limit.
+/// </summary>
+public sealed class LimitAlarmState
+{
+    #region Frozen
+    public Level Hi { get; set; } = new Level();
+
+    public Level Lo { get; set; } = new Level();
+    #endregion
+
+    #region Sub Types
+    public class Level
+    {
+        #region Frozen
+        public bool Active { get; set; }
+
+        /// <summary>
+        /// Only meaningful while Active. The value is kept after clearing.
+        /// </summary>
+        public Guid AlarmId { get; set; }
+        #endregion
+    }
+    #endregion
+}

@@ -1,0 +1,5 @@
+namespace Telvalor.Techno.Handler.ScriptHandler;
+
+public sealed class ScriptHandlerState
+{
+}

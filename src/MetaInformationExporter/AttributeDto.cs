@@ -1,0 +1,18 @@
+using Orleans;
+
+namespace Telvalor.Techno.MetaInformationExporter;
+
+/// <summary>
+/// The Id numbers are the serialized field identities; keep existing ones unchanged and give new
+/// members new numbers.
+/// </summary>
+[GenerateSerializer]
+public class AttributeDto
+{
+    [Id(0)] public string DisplayName { get; set; }
+    [Id(1)] public string Name { get; set; }
+    [Id(2)] public string ObjectName { get; set; }
+    [Id(3)] public ulong SipHash { get; set; }
+    [Id(4)] public string? Value { get; set; }
+    [Id(5)] public ulong VariableSipHash { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace Telvalor.Techno.TechnoGrains.Handbook.Events;
+
+/// <summary>
+/// Identifies the removed node by HandbookName and NodeName alone, with no value carried.
+/// </summary>
+public record HandbookNodeDeletedEvent(
+    string GrainName,
+    string GrainType,
+    string HandbookName,
+    string NodeName) : IHandbookEvent;
