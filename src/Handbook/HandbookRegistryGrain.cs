@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Telvalor.Techno.Handbook;
 
+[GrainType("handbookregistry-plain")]
 public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
 {
     private readonly IPersistentState<HandbookRegistryGrainState> _state;

@@ -25,6 +25,7 @@ public static class ServiceExtensions
         services.AddTransient<IGetVariablesHistoryByDateTimeQuery, GetVariablesHistoryByDateTimeQuery>();
         services.AddTransient<IWriteHistoryQuery, WriteHistoryQuery>();
         services.AddTransient<IGetVariableHistoryByDateTimeQuery, GetVariableHistoryByDateTimeQuery>();
+        services.AddTransient<IGetVariablesHistoryWithPreviousQuery, GetVariablesHistoryWithPreviousQuery>();
         
         // Singleton so the buffered-message count and the meter are shared by all users.
         services.AddSingleton<IHistorizerTelemetry, HistorizerTelemetry>();
@@ -34,7 +35,7 @@ public static class ServiceExtensions
         services
             .AddOptions<HistorianSection>()
             .BindConfiguration("Historian")
-            .Validate(
+            .Validate<IConfiguration>(
                 (_, configuration) => configuration.GetSection("Historian").Exists(),
                 "Historian: Historian section is missing")
             .Validate(

@@ -9,6 +9,16 @@ namespace Telvalor.Techno.MetaInformationExporter;
 [GenerateSerializer]
 public class AttributeDto
 {
+    public AttributeDto(ulong sipHash, string objectName, ulong variableSipHash, string name, string displayName, string? value)
+    {
+        SipHash = sipHash;
+        ObjectName = objectName;
+        VariableSipHash = variableSipHash;
+        Name = name;
+        DisplayName = displayName;
+        Value = value;
+    }
+
     [Id(0)] public string DisplayName { get; set; }
     [Id(1)] public string Name { get; set; }
     [Id(2)] public string ObjectName { get; set; }

@@ -73,7 +73,7 @@ public class MetaInformationExporterGrain: Grain, IMetaInformationExporterGrain,
          // Code started with Task.Run runs off the grain scheduler. That is why the loop calls the
          // flush through a grain reference, so it runs as a normal grain call between events.
          _ = Task.Run(InfiniteClearDbAndFlushCache);
-         await Helpers.GetStreamAndSingleSubscribe(GetStreamProvider("StreamProvider"), this.GetPrimaryKey(), "ProjectRepositoryStream", this);
+         await Helpers.GetStreamAndSingleSubscribe(this.GetStreamProvider("StreamProvider"), this.GetPrimaryKey(), "ProjectRepositoryStream", this);
       }
       catch (Exception e)
       {

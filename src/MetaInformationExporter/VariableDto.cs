@@ -9,6 +9,22 @@ namespace Telvalor.Techno.MetaInformationExporter;
 [GenerateSerializer]
 public class VariableDto
 {
+    public VariableDto(
+        ulong variableSipHash,
+        string objectName,
+        string variableName,
+        string variableDisplayName,
+        string objectTemplateName,
+        string variableKind)
+    {
+        VariableSipHash = variableSipHash;
+        ObjectName = objectName;
+        VariableName = variableName;
+        VariableDisplayName = variableDisplayName;
+        ObjectTemplateName = objectTemplateName;
+        VariableKind = variableKind;
+    }
+
     [Id(0)] public ulong VariableSipHash { get; set; }
     [Id(1)] public string ObjectName { get; set; }
     [Id(2)] public string VariableName { get; set; }

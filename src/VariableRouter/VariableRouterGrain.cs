@@ -20,7 +20,7 @@ using Telvalor.Techno.Contracts.Variable;
 internal record RouterDestination(string DestinationObjectName, string DestinationVariableName, string DestinationStreamNamespace);
 [ImplicitStreamSubscription("ProjectRepositoryStream")]
 [ImplicitStreamSubscription("VariableStream")]
-public class VariableRouterGrain : Orleans.Grain, IVariableRouterGrain
+public class VariableRouterGrain : Orleans.Grain, IVariableRouterGrain, IAsyncBatchObserver<VariableMessage>, IAsyncObserver<ITechnoEvent>
 {
     private readonly ILogger<VariableRouterGrain> _log;
     private readonly IGrainFactory _grainFactory;
@@ -177,7 +177,7 @@ public class VariableRouterGrain : Orleans.Grain, IVariableRouterGrain
         HandlerDefinition instancedDefinition)
     {
         var mergedDefinition = _ioHandler.MergeDefinitions(templatedDefinition, instancedDefinition);
-        var ioDefinition = new IoHandler.IoDefinition();
+        var ioDefinition = new IoDefinition();
         HandlerHelpers.FillDefinition(_ioHandler.HandlerParams, mergedDefinition.HandlerParamValues, ioDefinition);
         // A route needs both the read-from flag and a non-blank source path.
         if (!ioDefinition.EnableReadFrom)

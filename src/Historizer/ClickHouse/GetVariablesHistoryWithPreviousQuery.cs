@@ -1,3 +1,4 @@
+using ClickHouse.Client.Utility;
 using Telvalor.Techno.Contracts.Historizer.Models;
 using Telvalor.Techno.Contracts.Historizer.Queries;
 using Telvalor.Techno.Shared;

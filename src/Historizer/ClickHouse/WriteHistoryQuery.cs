@@ -3,7 +3,7 @@ using ClickHouse.Client.Copy;
 
 using Telvalor.Techno.Contracts.Exchange;
 using Telvalor.Techno.Contracts.Historizer.Queries;
-using Telvalor.Techno.Contracts.Variant;
+using Telvalor.Techno.Contracts;
 using Telvalor.Techno.Historizer.ClickHouse;
 
 namespace Telvalor.Techno.Historizer.ClickHouse {

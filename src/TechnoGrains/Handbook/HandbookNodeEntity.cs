@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Orleans;
 
 namespace Telvalor.Techno.TechnoGrains.Handbook;
@@ -12,6 +13,23 @@ public class HandbookNodeEntity
     public HandbookNodeEntity(string name)
     {
         Name = name;
+    }
+
+    [JsonConstructor]
+    public HandbookNodeEntity(string name, string value, List<HandbookNodeEntity> children)
+    {
+        this.Name = name;
+        this.Value = value;
+        this.Children = children;
+    }
+
+    /// <summary>
+    /// Children stays the empty list from the initializer.
+    /// </summary>
+    public HandbookNodeEntity(string name, string value)
+    {
+        this.Name = name;
+        this.Value = value;
     }
 
     /// <summary>

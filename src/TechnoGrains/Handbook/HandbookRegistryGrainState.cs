@@ -1,3 +1,4 @@
+using Telvalor.Techno.Contracts.Handbook;
 using Telvalor.Techno.Shared;
 using Orleans;
 
@@ -11,8 +12,20 @@ namespace Telvalor.Techno.TechnoGrains.Handbook;
 public class HandbookRegistryGrainState : AbstractGrainState
 {
     /// <summary>
-    /// Starts null rather than empty; assign before reading or adding handbooks.
+    /// Serialization field id: changing it makes stored state unreadable. Renaming the property is
+    /// harmless.
     /// </summary>
     [Id(0)]
-    public List<HandbookNodeEntity> Handbooks { get; set; } = null!;
+    public List<HandbookNodeEntity> Handbooks { get; set; } = new List<HandbookNodeEntity>();
 }
+
+[GenerateSerializer]
+public record HandbookRegistryProjection(string Name,
+    string DisplayName,
+    string Description,
+    DateTime CreatedUtc,
+    DateTime UpdatedUtc,
+    List<HandbookNode> Handbooks);
+
+[GenerateSerializer]
+public record UpdateHandbookRegistryCommandModel(List<HandbookNode> handbooks);

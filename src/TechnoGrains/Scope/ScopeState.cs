@@ -4,7 +4,7 @@ using Telvalor.Techno.Contracts.Variable;
 
 namespace Telvalor.Techno.TechnoGrains.Scope;
 
-[GenerateSerializer]
+[GenerateSerializer(GenerateFieldIds = GenerateFieldIds.PublicProperties)]
 public class ScopeState : TechnoState
 {
     /// <summary>

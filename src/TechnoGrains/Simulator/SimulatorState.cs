@@ -3,7 +3,7 @@ using Telvalor.Techno.Contracts.Simulator.CommandModels;
 using Telvalor.Techno.Shared;
 
 namespace Telvalor.Techno.TechnoGrains.Simulator;
-[GenerateSerializer]
+[GenerateSerializer(GenerateFieldIds = GenerateFieldIds.PublicProperties)]
 public class SimulatorState : TechnoState
 {
     public bool Enabled { get; set; }

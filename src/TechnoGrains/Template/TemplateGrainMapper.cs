@@ -1,5 +1,6 @@
 using Telvalor.Techno.Contracts.Template;
 using Telvalor.Techno.Contracts.Template.Events;
+using Telvalor.Techno.Contracts.Template.Projections;
 using Telvalor.Techno.Shared;
 
 namespace Telvalor.Techno.TechnoGrains.Template;

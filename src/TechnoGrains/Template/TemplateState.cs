@@ -2,7 +2,7 @@ using Orleans;
 using Telvalor.Techno.Shared;
 
 namespace Telvalor.Techno.TechnoGrains.Template;
-[GenerateSerializer]
+[GenerateSerializer(GenerateFieldIds = GenerateFieldIds.PublicProperties)]
 public class TemplateState : TechnoState
 {
     /// <summary>

@@ -3,6 +3,7 @@ namespace Telvalor.Techno.TechnoGrains.Handbook.Events;
 /// <summary>
 /// Identifies the removed node by HandbookName and NodeName alone, with no value carried.
 /// </summary>
+[GenerateSerializer]
 public record HandbookNodeDeletedEvent(
     string GrainName,
     string GrainType,

@@ -1,0 +1,5 @@
+namespace Telvalor.Techno.Contracts.Basic;
+
+public interface IBasicGrain : ITechnoInstanceGrain
+{
+}

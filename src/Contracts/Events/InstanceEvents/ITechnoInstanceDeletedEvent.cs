@@ -1,0 +1,5 @@
+namespace Telvalor.Techno.Contracts.Events.InstanceEvents;
+
+public interface ITechnoInstanceDeletedEvent : ITechnoEvent
+{
+}

@@ -1,0 +1,4 @@
+namespace Telvalor.Techno.Contracts.Hierarchy;
+
+[GenerateSerializer]
+public record HierarchyItemDetails(string Name, string Type, string DisplayName, string? ParentName);

@@ -1,0 +1,4 @@
+namespace Telvalor.Techno.Contracts.Historizer.Models;
+
+[GenerateSerializer]
+public record ObjectVariableName(string ObjectName, string VarName);

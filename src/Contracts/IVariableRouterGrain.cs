@@ -1,0 +1,5 @@
+namespace Telvalor.Techno.Contracts;
+
+public interface IVariableRouterGrain : IWarmer
+{
+}

@@ -1,0 +1,6 @@
+using Telvalor.Techno.Contracts.Events.InstanceEvents;
+
+namespace Telvalor.Techno.Contracts.Scope.Events;
+
+[GenerateSerializer]
+public record ScopeDeletedEvent(string GrainName, string GrainType) : ITechnoInstanceDeletedEvent;

@@ -1,0 +1,6 @@
+namespace Telvalor.Techno.Contracts.Streams;
+
+public interface IVariableStreamNamespaceResolver
+{
+    string GetNamespace(string grainType);
+}

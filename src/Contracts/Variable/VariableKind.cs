@@ -1,0 +1,7 @@
+namespace Telvalor.Techno.Contracts.Variable;
+
+public enum VariableKind
+{
+    Number,
+    String
+}

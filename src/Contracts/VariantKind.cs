@@ -1,0 +1,7 @@
+namespace Telvalor.Techno.Contracts;
+
+public enum VariantKind
+{
+    Numeric,
+    String
+}

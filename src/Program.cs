@@ -1,0 +1,68 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+using MongoDB.Bson.Serialization.Serializers;
+using MongoDB.Driver;
+using Orleans.Hosting;
+using Orleans.Serialization;
+using Orleans.Storage;
+using Telvalor.Techno.Contracts;
+using Telvalor.Techno.Historizer;
+using Telvalor.Techno.Historizer.ClickHouse;
+
+namespace Telvalor.Techno;
+
+public static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
+        {
+            Args = args,
+            ContentRootPath = AppContext.BaseDirectory
+        });
+        builder.UseOrleans(silo => ConfigureSilo(silo.UseLocalhostClustering()));
+        await builder.Build().RunAsync();
+    }
+
+    /// <summary>
+    /// The silo as the program joins it, apart from clustering; settings come from the "Historian"
+    /// and "Mongo" sections of the silo configuration.
+    /// </summary>
+    public static ISiloBuilder ConfigureSilo(ISiloBuilder silo)
+    {
+        var configuration = silo.Configuration;
+        silo.AddMemoryGrainStorage("mainStateStore")
+            .AddMemoryGrainStorage("TechnoOperativeState")
+            .AddMemoryGrainStorage("PubSubStore")
+            .AddMemoryStreams("StreamProvider")
+            .UseInMemoryReminderService()
+            .AddStartupTask<HistorizerStartupTask>()
+            .AddStartupTask(WarmAsync);
+
+        // Grain state is stored as JSON.
+        silo.Services.AddSingleton<IGrainStorageSerializer>(sp =>
+            new JsonGrainStorageSerializer(ActivatorUtilities.GetServiceOrCreateInstance<OrleansJsonSerializer>(sp)));
+
+        BsonSerializer.TryRegisterSerializer(new GuidSerializer(GuidRepresentation.Standard));
+        silo.Services.AddSingleton(_ => new MongoClient(configuration["Mongo:ConnectionString"])
+            .GetDatabase(configuration["Mongo:Database"]));
+
+        silo.Services.AddTechnoServices(configuration)
+            .AddClickHouseHistorianServices(configuration);
+        return silo;
+    }
+
+    /// <summary>
+    /// Activates every IWarmer grain class at Guid.Empty.
+    /// </summary>
+    private static async Task WarmAsync(IServiceProvider services, CancellationToken cancellationToken)
+    {
+        var factory = services.GetRequiredService<IGrainFactory>();
+        var warmers = typeof(Program).Assembly.GetTypes()
+            .Where(t => t.IsSubclassOf(typeof(Grain)) && !t.IsAbstract && typeof(IWarmer).IsAssignableFrom(t));
+        foreach (var warmer in warmers)
+            await factory.GetGrain<IWarmer>(Guid.Empty, warmer.FullName).Warm();
+    }
+}

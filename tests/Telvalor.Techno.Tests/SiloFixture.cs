@@ -1,0 +1,112 @@
+using ClickHouseStandIn;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MongoStandIn;
+using Orleans.Hosting;
+using Orleans.Runtime;
+using Orleans.Streams;
+using Orleans.TestingHost;
+
+namespace Telvalor.Techno.Tests;
+
+/// <summary>
+/// The stand-ins on free ports and one silo configured by Program.ConfigureSilo, shared by the tests.
+/// </summary>
+public sealed class SiloFixture : IAsyncLifetime
+{
+    private readonly MongoServer _mongo = new(0);
+    private readonly ClickHouseServer _clickHouse = new(0);
+
+    public TestCluster Cluster { get; private set; } = null!;
+    public IClusterClient Client => Cluster.Client;
+    public IServiceProvider SiloServices => ((InProcessSiloHandle)Cluster.Primary).SiloHost.Services;
+
+    public async Task InitializeAsync()
+    {
+        _mongo.Start();
+        _clickHouse.Start();
+        var builder = new TestClusterBuilder(1);
+        builder.ConfigureHostConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Historian:ConnectionString"] = $"Host=127.0.0.1;Port={_clickHouse.Port}",
+            ["Mongo:ConnectionString"] = $"mongodb://127.0.0.1:{_mongo.Port}",
+            ["Mongo:Database"] = "techno"
+        }));
+        builder.AddSiloBuilderConfigurator<SiloConfigurator>();
+        builder.AddClientBuilderConfigurator<ClientConfigurator>();
+        Cluster = builder.Build();
+        await Cluster.DeployAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Cluster.StopAllSilosAsync();
+        await Cluster.DisposeAsync();
+        _clickHouse.Dispose();
+        await _mongo.DisposeAsync();
+    }
+
+    /// <summary>
+    /// Collects what is published on a stream from now on.
+    /// </summary>
+    public async Task<StreamProbe<T>> Listen<T>(string streamNamespace, Guid key)
+    {
+        var probe = new StreamProbe<T>();
+        await Client.GetStreamProvider("StreamProvider").GetStream<T>(StreamId.Create(streamNamespace, key)).SubscribeAsync(probe);
+        return probe;
+    }
+
+    private sealed class SiloConfigurator : ISiloConfigurator
+    {
+        public void Configure(ISiloBuilder siloBuilder) => Program.ConfigureSilo(siloBuilder);
+    }
+
+    private sealed class ClientConfigurator : IClientBuilderConfigurator
+    {
+        public void Configure(IConfiguration configuration, IClientBuilder clientBuilder)
+            => clientBuilder.AddMemoryStreams("StreamProvider");
+    }
+}
+
+[CollectionDefinition("silo")]
+public class SiloCollection : ICollectionFixture<SiloFixture>
+{
+}
+
+public sealed class StreamProbe<T> : IAsyncObserver<T>
+{
+    public List<T> Items { get; } = new();
+
+    public Task OnNextAsync(T item, StreamSequenceToken? token = null)
+    {
+        lock (Items)
+            Items.Add(item);
+        return Task.CompletedTask;
+    }
+
+    public Task OnCompletedAsync() => Task.CompletedTask;
+    public Task OnErrorAsync(Exception ex) => Task.CompletedTask;
+
+    public T[] Snapshot()
+    {
+        lock (Items)
+            return Items.ToArray();
+    }
+}
+
+public static class Eventually
+{
+    /// <summary>
+    /// Polls until the condition holds, failing after ten seconds.
+    /// </summary>
+    public static async Task True(Func<Task<bool>> condition, string because)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > until)
+                Assert.Fail("Timed out waiting until " + because);
+            await Task.Delay(100);
+        }
+    }
+}
