@@ -2,7 +2,7 @@
 # Starts the MongoDB and ClickHouse stand-ins on the ports of src/appsettings.json, then the silo.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build Telvalor.Techno.sln -nologo -v q
+dotnet build Telvalor.Techno.sln -nologo -v q -clp:ErrorsOnly
 dotnet stubs/MongoStandIn/bin/Debug/net10.0/MongoStandIn.dll 27017 &
 mongo=$!
 dotnet stubs/ClickHouseStandIn/bin/Debug/net10.0/ClickHouseStandIn.dll 8123 &

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
@@ -60,9 +61,13 @@ public static class Program
     private static async Task WarmAsync(IServiceProvider services, CancellationToken cancellationToken)
     {
         var factory = services.GetRequiredService<IGrainFactory>();
+        var logger = services.GetRequiredService<ILogger<IWarmer>>();
         var warmers = typeof(Program).Assembly.GetTypes()
             .Where(t => t.IsSubclassOf(typeof(Grain)) && !t.IsAbstract && typeof(IWarmer).IsAssignableFrom(t));
         foreach (var warmer in warmers)
+        {
             await factory.GetGrain<IWarmer>(Guid.Empty, warmer.FullName).Warm();
+            logger.LogInformation("Warmed {Grain}", warmer.FullName);
+        }
     }
 }
