@@ -46,6 +46,8 @@ public static class Program
         silo.Services.AddSingleton<IGrainStorageSerializer>(sp =>
             new JsonGrainStorageSerializer(ActivatorUtilities.GetServiceOrCreateInstance<OrleansJsonSerializer>(sp)));
 
+        AddErrorSerialization(silo.Services);
+
         BsonSerializer.TryRegisterSerializer(new GuidSerializer(GuidRepresentation.Standard));
         silo.Services.AddSingleton(_ => new MongoClient(configuration["Mongo:ConnectionString"])
             .GetDatabase(configuration["Mongo:Database"]));
@@ -54,6 +56,18 @@ public static class Program
             .AddClickHouseHistorianServices(configuration);
         return silo;
     }
+
+    /// <summary>
+    /// Lets the validation and scope hierarchy errors that grains throw reach the caller; clients
+    /// register it too.
+    /// </summary>
+    public static IServiceCollection AddErrorSerialization(IServiceCollection services)
+        => services.Configure<ExceptionSerializationOptions>(o =>
+            {
+                o.SupportedNamespacePrefixes.Add("FluentValidation");
+                o.SupportedNamespacePrefixes.Add("Telvalor");
+            })
+            .AddSerializer(s => s.AddJsonSerializer(isSupported: t => t.Namespace == "FluentValidation.Results"));
 
     /// <summary>
     /// Activates every IWarmer grain class at Guid.Empty.

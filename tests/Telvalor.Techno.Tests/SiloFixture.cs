@@ -6,6 +6,12 @@ using Orleans.Hosting;
 using Orleans.Runtime;
 using Orleans.Streams;
 using Orleans.TestingHost;
+using Telvalor.Techno.Contracts;
+using Telvalor.Techno.Contracts.Basic;
+using Telvalor.Techno.Contracts.CommandModels;
+using Telvalor.Techno.Contracts.Exchange;
+using Telvalor.Techno.Contracts.Handler;
+using Telvalor.Techno.Contracts.Variable;
 
 namespace Telvalor.Techno.Tests;
 
@@ -64,7 +70,10 @@ public sealed class SiloFixture : IAsyncLifetime
     private sealed class ClientConfigurator : IClientBuilderConfigurator
     {
         public void Configure(IConfiguration configuration, IClientBuilder clientBuilder)
-            => clientBuilder.AddMemoryStreams("StreamProvider");
+        {
+            clientBuilder.AddMemoryStreams("StreamProvider");
+            Program.AddErrorSerialization(clientBuilder.Services);
+        }
     }
 }
 
@@ -109,4 +118,37 @@ public static class Eventually
             await Task.Delay(100);
         }
     }
+}
+
+public static class Make
+{
+    public static VariableDefinition Var(string name, bool historize = false)
+        => new(name, name, VariableKind.Number) { IsHistorize = historize };
+
+    public static HandlerDefinition Def(string kind, string variable, params (string Name, string Value)[] values)
+        => new(kind, variable, values.ToDictionary(x => x.Name, x => x.Value));
+
+    public static ManualVariableValue Value(string name, double value, long quality = 192)
+        => new() { Name = name, Value = new Variant(value), Quality = quality, OriginalUtc = DateTime.UtcNow };
+
+    public static ManualVariableValue Text(string name, string value)
+        => new() { Name = name, Value = new Variant(value), Quality = 192, OriginalUtc = DateTime.UtcNow };
+
+    /// <summary>
+    /// A created basic object with the variables and handlers.
+    /// </summary>
+    public static async Task<IBasicGrain> Basic(IClusterClient client, string name, VariableDefinition[] variables, params HandlerDefinition[] handlers)
+    {
+        var grain = client.GetGrain<IBasicGrain>(name);
+        await grain.CreateAsync(new CreateTechnoInstanceCommandModel
+        {
+            DisplayName = name,
+            Variables = variables.ToList(),
+            Handlers = handlers.ToList()
+        });
+        return grain;
+    }
+
+    public static async Task<double?> Number(this ITechnoInstanceGrain grain, string variable)
+        => (await grain.GetVariableState(variable))?.Value.NumericValue;
 }
