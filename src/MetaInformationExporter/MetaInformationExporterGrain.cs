@@ -184,12 +184,13 @@ public class MetaInformationExporterGrain: Grain, IMetaInformationExporterGrain,
          {
             await this.AsReference<IMetaInformationExporterGrain>().ClearDbAndFlushCache();
 
+            // The signal is replaced only after a successful flush, and before the pause, so events
+            // during the pause lead to the next flush. After a failure it stays set, so the loop
+            // retries at once.
+            _flushCacheNeedSignal = new TaskCompletionSource();
+
             // Together with the flush time, this caps full table rewrites at about one per second.
             await Task.Delay(1000);
-
-            // The signal is replaced only after a successful flush. After a failure it stays set,
-            // so the loop retries at once.
-            _flushCacheNeedSignal = new TaskCompletionSource();
          }
          catch(Exception e)
          {
