@@ -182,12 +182,11 @@ public class MetaInformationExporterGrain: Grain, IMetaInformationExporterGrain,
          await _flushCacheNeedSignal.Task.WaitAsync(_cancellationTokenSource.Token);
          try
          {
-            await this.AsReference<IMetaInformationExporterGrain>().ClearDbAndFlushCache();
-
-            // The signal is replaced only after a successful flush, and before the pause, so events
-            // during the pause lead to the next flush. After a failure it stays set, so the loop
-            // retries at once.
+            // The signal is replaced before the flush, so events that come while it runs or during
+            // the pause lead to the next flush.
             _flushCacheNeedSignal = new TaskCompletionSource();
+
+            await this.AsReference<IMetaInformationExporterGrain>().ClearDbAndFlushCache();
 
             // Together with the flush time, this caps full table rewrites at about one per second.
             await Task.Delay(1000);
@@ -195,6 +194,8 @@ public class MetaInformationExporterGrain: Grain, IMetaInformationExporterGrain,
          catch(Exception e)
          {
             _logger.LogError("Flush cache failed with msg: {Message}", e.Message);
+            // After a failure the signal is set again, so the loop retries at once.
+            _flushCacheNeedSignal.TrySetResult();
          }
       }
    }

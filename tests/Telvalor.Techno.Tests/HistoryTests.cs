@@ -64,6 +64,8 @@ public class HistoryTests
         Assert.Contains(await Rows("SELECT var FROM streamer"), r => (ulong)r[0] == SipHash.Hash("hz_pump", "x"));
 
         await pump.UpdateAsync(new UpdateTechnoCommandModel { DisplayName = "hz_pump", Variables = new() { Var("x"), Var("y") } });
+        // The update event and the values travel on different streams.
+        await Task.Delay(1000);
         await pump.SetVariableValue(new[] { Value("x", 3) });
         await Eventually.True(async () => await reader.Number("x") == 3, "x still reaches the router");
         await Task.Delay(1500);

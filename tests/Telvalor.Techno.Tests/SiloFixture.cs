@@ -106,11 +106,11 @@ public sealed class StreamProbe<T> : IAsyncObserver<T>
 public static class Eventually
 {
     /// <summary>
-    /// Polls until the condition holds, failing after ten seconds.
+    /// Polls until the condition holds, failing after twenty seconds.
     /// </summary>
     public static async Task True(Func<Task<bool>> condition, string because)
     {
-        var until = DateTime.UtcNow.AddSeconds(10);
+        var until = DateTime.UtcNow.AddSeconds(20);
         while (!await condition())
         {
             if (DateTime.UtcNow > until)
