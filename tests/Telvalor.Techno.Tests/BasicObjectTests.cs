@@ -1,4 +1,8 @@
 using FluentValidation;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Orleans.Configuration;
+using Orleans.Storage;
 using Orleans.Runtime;
 using Telvalor.Techno.Contracts;
 using Telvalor.Techno.Contracts.Basic;
@@ -110,6 +114,8 @@ public class BasicObjectTests
             Def("limit_alarm", "s", ("hi.enable", "true"), ("hi.value", "5")));
         await grain.SetVariableValue(new[] { Value("s", 9), Text("t", "abc") });
 
+        var storage = _silo.SiloServices.GetRequiredService<IOptionsMonitor<MemoryGrainStorageOptions>>().Get("mainStateStore");
+        Assert.IsType<JsonGrainStorageSerializer>(storage.GrainStorageSerializer);
         await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
 
         var projection = await grain.GetProjection();

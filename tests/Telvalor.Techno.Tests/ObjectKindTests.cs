@@ -1,3 +1,4 @@
+using Orleans.Runtime;
 using Telvalor.Techno.Contracts;
 using Telvalor.Techno.Contracts.CommandModels;
 using Telvalor.Techno.Contracts.Exceptions;
@@ -52,6 +53,7 @@ public class ObjectKindTests
         Assert.Equal(new[] { "sc_pump2" }, await area.GetMembers());
         Assert.Equal("sc_area2", (await Hierarchy.GetParent("sc_pump1"))!.Name);
 
+        await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
         await area.RemoveMember(new[] { "sc_pump2" });
         Assert.Empty(await area.GetMembers());
         Assert.Null(await Hierarchy.GetParent("sc_pump2"));
@@ -100,7 +102,9 @@ public class ObjectKindTests
         var stopped = (await simulator.GetVariableState("a"))!.OriginalUtc;
         await Task.Delay(1500);
         Assert.Equal(stopped, (await simulator.GetVariableState("a"))!.OriginalUtc);
-        Assert.False(Assert.IsType<SimulatorProjection>(await simulator.GetProjection()).Enabled);
+        await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
+        var stored = Assert.IsType<SimulatorProjection>(await simulator.GetProjection());
+        Assert.Equal((false, new SineSimulator(10, TimeSpan.FromSeconds(60))), (stored.Enabled, stored.Simulator));
     }
 
     [Fact]
