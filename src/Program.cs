@@ -7,6 +7,7 @@ using MongoDB.Bson.Serialization.Serializers;
 using MongoDB.Driver;
 using Orleans.Hosting;
 using Orleans.Serialization;
+using Orleans.Serialization.Configuration;
 using Orleans.Storage;
 using Telvalor.Techno.Contracts;
 using Telvalor.Techno.Historizer;
@@ -42,7 +43,8 @@ public static class Program
             .AddStartupTask<HistorizerStartupTask>()
             .AddStartupTask(WarmAsync);
 
-        // Grain state is stored as JSON.
+        // Grain state is stored as JSON, which names the state types of this assembly.
+        silo.Services.Configure<TypeManifestOptions>(o => o.AllowedAssemblies.Add(typeof(Program).Assembly.GetName().Name!));
         silo.Services.AddSingleton<IGrainStorageSerializer>(sp =>
             new JsonGrainStorageSerializer(ActivatorUtilities.GetServiceOrCreateInstance<OrleansJsonSerializer>(sp)));
 

@@ -1,3 +1,4 @@
+using Orleans.Runtime;
 using Telvalor.Techno.Contracts.Attribute;
 using Telvalor.Techno.Contracts.Derivation;
 using Telvalor.Techno.Contracts.Events;
@@ -58,6 +59,7 @@ public class RegistryTests
         await registry.CreateOrUpdateAttributeAsync(new("unit", "Unit", AttributeDefinition.AttributeKind.HandbookValue, "attrunits"));
         await registry.CreateOrUpdateAttributeAsync(new("serial", "Serial number", AttributeDefinition.AttributeKind.Text));
 
+        await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
         Assert.Equal("Serial number", (await registry.GetAttributeOrDefaultAsync("serial"))!.DisplayName);
         Assert.Contains(await registry.GetAvailableAttributesAsync(), x => x.Name == "unit" && x.HandbookName == "attrunits");
 
