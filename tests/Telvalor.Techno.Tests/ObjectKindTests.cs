@@ -9,6 +9,7 @@ using Telvalor.Techno.Contracts.Simulator.CommandModels;
 using Telvalor.Techno.Contracts.Template;
 using Telvalor.Techno.Contracts.Derivation;
 using Telvalor.Techno.Contracts.Variable;
+using Telvalor.Techno.TechnoGrains.Scope;
 using static Telvalor.Techno.Tests.Make;
 
 namespace Telvalor.Techno.Tests;
@@ -72,12 +73,12 @@ public class ObjectKindTests
         await Eventually.True(async () => (await plant.GetActiveAlarms()).Count == 1, "the parent scope sees the alarm");
         var alarm = Assert.Single(await area.GetActiveAlarms());
         Assert.Equal(("al_area", "al_pump"), (alarm.EmitterTechnoName, alarm.SourceTechnoName));
-        Assert.Equal(1, await area.Number(ScopeStateNames.ActiveAlarmsCount));
+        Assert.Equal(1, await area.Number(ScopeState.ActiveAlarmsCountVarName));
 
         await pump.SetVariableValue(new[] { Value("x", 70) });
         await Eventually.True(async () => (await plant.GetActiveAlarms()).Count == 0, "the clear reaches the parent scope");
         Assert.Empty(await area.GetActiveAlarms());
-        Assert.Equal(0, await area.Number(ScopeStateNames.ActiveAlarmsCount));
+        Assert.Equal(0, await area.Number(ScopeState.ActiveAlarmsCountVarName));
     }
 
     [Fact]
@@ -105,6 +106,18 @@ public class ObjectKindTests
         await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
         var stored = Assert.IsType<SimulatorProjection>(await simulator.GetProjection());
         Assert.Equal((false, new SineSimulator(10, TimeSpan.FromSeconds(60))), (stored.Enabled, stored.Simulator));
+
+        await simulator.UpdateAsync(new UpdateSimulatorCommandModel { DisplayName = "sim1", Enabled = true, Sample = TimeSpan.FromMilliseconds(200) });
+        var samples = new HashSet<DateTime>();
+        var until = DateTime.UtcNow.AddSeconds(1);
+        while (DateTime.UtcNow < until)
+        {
+            samples.Add((await simulator.GetVariableState("a"))!.OriginalUtc);
+            await Task.Delay(50);
+        }
+
+        Assert.True(samples.Count >= 4, $"{samples.Count} samples in a second");
+        await simulator.DeleteAsync();
     }
 
     [Fact]
@@ -167,9 +180,4 @@ public class ObjectKindTests
         await Task.Delay(1500);
         Assert.Equal(42, await reader.Number("in"));
     }
-}
-
-internal static class ScopeStateNames
-{
-    public const string ActiveAlarmsCount = "_ActiveAlarmsCount";
 }
