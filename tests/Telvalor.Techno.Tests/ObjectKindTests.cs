@@ -63,12 +63,14 @@ public class ObjectKindTests
     [Fact]
     public async Task MemberAlarmsAreActiveOnTheScopeAndItsParent()
     {
-        var pump = await Basic(_silo.Client, "al_pump", new[] { Var("x") }, Def("limit_alarm", "x", ("hi.enable", "true"), ("hi.value", "80")));
+        var pump = await Basic(_silo.Client, "al_pump", new[] { Var("x"), Var("y") },
+            Def("limit_alarm", "x", ("hi.enable", "true"), ("hi.value", "80")), Def("change_alarm", "y"));
         var area = await Scope("al_area");
         var plant = await Scope("al_plant");
         await area.AddMembers(new[] { "al_pump" });
         await plant.AddMembers(new[] { "al_area" });
 
+        await pump.SetVariableValue(new[] { Value("y", 1) });
         await pump.SetVariableValue(new[] { Value("x", 85) });
         await Eventually.True(async () => (await plant.GetActiveAlarms()).Count == 1, "the parent scope sees the alarm");
         var alarm = Assert.Single(await area.GetActiveAlarms());

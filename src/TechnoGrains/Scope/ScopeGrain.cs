@@ -297,6 +297,10 @@ public class ScopeGrain : Grain, IScopeGrain, IAsyncObserver<AlarmMessage>
                     await _operativeState.WriteStateAsync();
                 }
                 break;
+            case AlarmMessage.Kind.VariableValue:
+                // A change alarm's value report changes none of the active alarms; it is only
+                // forwarded.
+                break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(alarmMessage.AlarmKind), alarmMessage.AlarmKind, "Unknown alarm kind");
         }
