@@ -91,9 +91,11 @@ namespace Telvalor.Techno.Historizer
           await _stateManager.UpdateStateAsync(true);
         }
         
-        // Final flush of buffered values. A failure is logged and rethrown.
+        // Final flush of buffered values, not held back by the interval since the last flush. A
+        // failure is logged and rethrown.
         if (_isEnabled)
         {
+          _lastLoadTimestamp = DateTime.MinValue;
           await WriteToDatabase();
         }
       }
@@ -244,6 +246,13 @@ namespace Telvalor.Techno.Historizer
             sw.Stop();
             _telemetry.DatabaseWriteTime(sw.ElapsedMilliseconds);
           });
+
+        // The service is reachable again after an earlier failure, so the buffer cap no longer
+        // applies.
+        if (!_stateManager.IsLoadingServiceAccessible)
+        {
+          await _stateManager.UpdateStateAsync(true);
+        }
       }
       catch (Exception e)
       {

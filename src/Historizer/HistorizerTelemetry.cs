@@ -18,8 +18,7 @@ public class HistorizerTelemetry : IHistorizerTelemetry
     private readonly ObservableGauge<long> _messagesInBuffer;
 
     /// <summary>
-    /// Plain long updated with += and -= outside any lock, read by the gauge callback at collection
-    /// time.
+    /// Updated atomically with Interlocked.Add, read by the gauge callback at collection time.
     /// </summary>
     private long _bufferedMessages;
     
@@ -40,7 +39,7 @@ public class HistorizerTelemetry : IHistorizerTelemetry
 
     public void DatabaseWriteTime(double writeTimeMs) => _databaseWriteTime.Record(writeTimeMs);
 
-    public void IncreaseBufferedMessages(long count) => _bufferedMessages += count;
+    public void IncreaseBufferedMessages(long count) => Interlocked.Add(ref _bufferedMessages, count);
 
-    public void DecreaseBufferedMessages(long count) => _bufferedMessages -= count;
+    public void DecreaseBufferedMessages(long count) => Interlocked.Add(ref _bufferedMessages, -count);
 }

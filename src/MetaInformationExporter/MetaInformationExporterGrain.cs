@@ -56,8 +56,8 @@ public class MetaInformationExporterGrain: Grain, IMetaInformationExporterGrain,
    }
 
    /// <summary>
-   /// Tables must exist before the flush loop can write to them. Any failure here is only logged,
-   /// and activation still completes.
+   /// Tables must exist before the flush loop can write to them. A failure here is logged and
+   /// fails the activation, so the next event or call activates the grain and tries again.
    /// </summary>
    public override async Task OnActivateAsync(CancellationToken cancellationToken)
    {
@@ -78,6 +78,7 @@ public class MetaInformationExporterGrain: Grain, IMetaInformationExporterGrain,
       catch (Exception e)
       {
          _logger.LogError(e, "Failed to activate {Name}", GetType().Name);
+         throw;
       }
    }
 

@@ -1,3 +1,4 @@
+using System.Runtime.Loader;
 using Telvalor.Techno.Contracts;
 using Telvalor.Techno.Contracts.Exchange;
 using static Telvalor.Techno.Tests.Make;
@@ -54,15 +55,17 @@ public class HandlerTests
         Assert.Equal(7, await grain.Number("band"));
 
         await Refused("scale2", Def("scaling", "x", ("min.raw", "100"), ("max.raw", "100"), ("max.eu", "10")));
+        await Refused("scale3", Def("scaling", "x", ("enablescaling", "false"), ("enablerounding", "true"), ("decimaldigits", "20")));
     }
 
     [Fact]
     public async Task LimitAlarmRaisesOnceAndClearsForHiAndLo()
     {
         var alarms = await _silo.Listen<AlarmMessage>("AlarmStream", Guid.Empty);
-        var grain = await Basic(_silo.Client, "limit1", new[] { Var("x") }, Def("limit_alarm", "x",
+        var grain = await Basic(_silo.Client, "limit1", new[] { Var("x"), Var("y") }, Def("limit_alarm", "x",
             ("hi.enable", "true"), ("hi.value", "80"), ("hi.message", "Too hot"),
-            ("lo.enable", "true"), ("lo.value", "10"), ("lo.message", "Too cold")));
+            ("lo.enable", "true"), ("lo.value", "10"), ("lo.message", "Too cold")),
+            Def("limit_alarm", "y", ("hi.enable", "true"), ("hi.value", "80"), ("valuedeadband", "2")));
 
         await grain.SetVariableValue(new[] { Value("x", 85) });
         Assert.Equal("Too hot", Assert.Single(await grain.GetActiveAlarms()).Message);
@@ -75,6 +78,15 @@ public class HandlerTests
         await Eventually.True(() => Task.FromResult(alarms.Snapshot().Count(x => x.SourceTechnoName == "limit1") == 3), "raise, clear, raise");
         Assert.Equal(new[] { AlarmMessage.Kind.Alarm, AlarmMessage.Kind.Ok, AlarmMessage.Kind.Alarm },
             alarms.Snapshot().Where(x => x.SourceTechnoName == "limit1").Select(x => x.AlarmKind));
+
+        // With a deadband the alarm is raised past 82 and cleared only below 80.
+        await grain.SetVariableValue(new[] { Value("y", 81) });
+        Assert.DoesNotContain(await grain.GetActiveAlarms(), a => a.VariableName == "y");
+        await grain.SetVariableValue(new[] { Value("y", 83) });
+        await grain.SetVariableValue(new[] { Value("y", 81) });
+        Assert.Contains(await grain.GetActiveAlarms(), a => a.VariableName == "y");
+        await grain.SetVariableValue(new[] { Value("y", 79) });
+        Assert.DoesNotContain(await grain.GetActiveAlarms(), a => a.VariableName == "y");
 
         await Refused("limit2", Def("limit_alarm", "x", ("hi.enable", "true"), ("hi.value", "10"), ("lo.enable", "true"), ("lo.value", "10")));
     }
@@ -90,9 +102,12 @@ public class HandlerTests
         await grain.SetVariableValue(new[] { Value("x", 5), Value("y", 5) });
         await grain.SetVariableValue(new[] { Value("y", 5.5) });
         await grain.SetVariableValue(new[] { Value("y", 7) });
+        // Measured from 7, the last value that raised an alarm.
+        await grain.SetVariableValue(new[] { Value("y", 7.5) });
+        await grain.SetVariableValue(new[] { Value("y", 9) });
 
-        await Eventually.True(() => Task.FromResult(alarms.Snapshot().Count(x => x.SourceTechnoName == "change1") == 3), "three changes");
-        Assert.Equal(new[] { "Changed to 5", "y is 5", "y is 7" },
+        await Eventually.True(() => Task.FromResult(alarms.Snapshot().Count(x => x.SourceTechnoName == "change1") >= 4), "four changes");
+        Assert.Equal(new[] { "Changed to 5", "y is 5", "y is 7", "y is 9" },
             alarms.Snapshot().Where(x => x.SourceTechnoName == "change1").Select(x => x.Message).Order());
     }
 
@@ -114,6 +129,9 @@ public class HandlerTests
         await Task.Delay(500);
         await grain.SetVariableValue(new[] { Value("sec", 100.7) });
         Assert.DoesNotContain(await grain.GetActiveAlarms(), x => x.VariableName == "sec");
+        // A value that stops rising clears the alarm too.
+        await grain.SetVariableValue(new[] { Value("min", 0.6) });
+        Assert.Empty(await grain.GetActiveAlarms());
 
         await Refused("roc2", Def("roc_alarm", "x", ("up.enable", "true"), ("up.value", "0")));
     }
@@ -121,15 +139,25 @@ public class HandlerTests
     [Fact]
     public async Task DeviationAlarmRaisesMinorThenMajorAndClearsBoth()
     {
-        var grain = await Basic(_silo.Client, "dev1", new[] { Var("x") }, Def("deviation_alarm", "x", ("target", "50"),
+        var grain = await Basic(_silo.Client, "dev1", new[] { Var("x"), Var("y") }, Def("deviation_alarm", "x", ("target", "50"),
             ("minor.enable", "true"), ("minor.tolerance", "5"), ("minor.message", "minor"),
-            ("major.enable", "true"), ("major.tolerance", "10"), ("major.message", "major")));
+            ("major.enable", "true"), ("major.tolerance", "10"), ("major.message", "major")),
+            Def("deviation_alarm", "y", ("target", "50"), ("valuedeadband", "2"), ("minor.enable", "true"), ("minor.tolerance", "5")));
 
         await grain.SetVariableValue(new[] { Value("x", 57) });
         Assert.Equal(new[] { "minor" }, (await grain.GetActiveAlarms()).Select(x => x.Message));
         await grain.SetVariableValue(new[] { Value("x", 65) });
         Assert.Equal(new[] { "major", "minor" }, (await grain.GetActiveAlarms()).Select(x => x.Message).Order());
         await grain.SetVariableValue(new[] { Value("x", 50) });
+        Assert.Empty(await grain.GetActiveAlarms());
+
+        // With a deadband the alarm is raised past a deviation of 7 and cleared only within 5.
+        await grain.SetVariableValue(new[] { Value("y", 56) });
+        Assert.Empty(await grain.GetActiveAlarms());
+        await grain.SetVariableValue(new[] { Value("y", 58) });
+        await grain.SetVariableValue(new[] { Value("y", 56) });
+        Assert.Single(await grain.GetActiveAlarms());
+        await grain.SetVariableValue(new[] { Value("y", 54) });
         Assert.Empty(await grain.GetActiveAlarms());
 
         await Refused("dev2", Def("deviation_alarm", "x", ("minor.enable", "true"), ("minor.tolerance", "5"), ("major.enable", "true"), ("major.tolerance", "2")));
@@ -150,6 +178,11 @@ public class HandlerTests
         Assert.Equal(6, await grain.Number("n"));
         Assert.Equal(new Variant("ABC"), (await grain.GetVariableState("s"))!.Value);
         Assert.Equal(42, await grain.Number("other"));
+        Assert.DoesNotContain(AssemblyLoadContext.Default.Assemblies, a => a.GetType("ScriptHandler.ScriptExecutor") != null);
+
+        var quoted = await Basic(_silo.Client, "script\"q", new[] { Var("n") }, Def("script", "n", ("function", "return value * 2;")));
+        await quoted.SetVariableValue(new[] { Value("n", 4) });
+        Assert.Equal(8, await quoted.Number("n"));
 
         await Refused("script2", Def("script", "x", ("function", "return value +;")));
     }

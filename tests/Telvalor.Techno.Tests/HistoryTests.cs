@@ -1,6 +1,8 @@
+using ClickHouse.Client.Copy;
 using ClickHouse.Client.Utility;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Orleans.Runtime;
 using Telvalor.Techno.Contracts;
 using Telvalor.Techno.Contracts.Attribute;
 using Telvalor.Techno.Contracts.CommandModels;
@@ -63,13 +65,34 @@ public class HistoryTests
         Assert.Empty((await query.Get(new("hz_pump", "y"))).Values);
         Assert.Contains(await Rows("SELECT var FROM streamer"), r => (ulong)r[0] == SipHash.Hash("hz_pump", "x"));
 
+        // A deactivation right after a flush still writes and forwards what is buffered.
+        await pump.SetVariableValue(new[] { Value("x", 4) });
+        await Eventually.True(async () => (await query.Get(new("hz_pump", "x"))).Values.Count == 2, "x=4 is flushed");
+        await pump.SetVariableValue(new[] { Value("x", 5) });
+        await Task.Delay(300);
+        await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
+        await Eventually.True(async () => (await query.Get(new("hz_pump", "x"))).Values.Count == 3 && await reader.Number("x") == 5, "x=5 is flushed on deactivation");
+
+        // After a failed write, the next one that succeeds lifts the buffer cap (1 here) again.
+        _silo.ClickHouseDown = true;
+        await pump.SetVariableValue(new[] { Value("x", 6) });
+        await Eventually.True(async () => await reader.Number("x") == 6, "x=6 is forwarded after the failed write");
+        _silo.ClickHouseDown = false;
+        await pump.SetVariableValue(new[] { Value("x", 7) });
+        await Eventually.True(async () => (await query.Get(new("hz_pump", "x"))).Values.Count == 4, "x=7 is written");
+        await pump.SetVariableValue(new[] { Value("x", 8) });
+        // Points are kept by their original time in milliseconds.
+        await Task.Delay(50);
+        await pump.SetVariableValue(new[] { Value("x", 9) });
+        await Eventually.True(async () => (await query.Get(new("hz_pump", "x"))).Values.Count == 6, "x=8 and x=9 are written");
+
         await pump.UpdateAsync(new UpdateTechnoCommandModel { DisplayName = "hz_pump", Variables = new() { Var("x"), Var("y") } });
         // The update event and the values travel on different streams.
         await Task.Delay(1000);
         await pump.SetVariableValue(new[] { Value("x", 3) });
         await Eventually.True(async () => await reader.Number("x") == 3, "x still reaches the router");
         await Task.Delay(1500);
-        Assert.Single((await query.Get(new("hz_pump", "x"))).Values);
+        Assert.Equal(6, (await query.Get(new("hz_pump", "x"))).Values.Count);
     }
 
     [Fact]
@@ -95,6 +118,17 @@ public class HistoryTests
         Assert.Equal(new[] { 1d, 4d }, (await access.GetVariableHistoryAsync(x, T0, T0.AddSeconds(40))).Values.Select(v => v.NumericValue));
         Assert.Empty((await access.GetVariableHistoryAsync(y, T0, T0.AddSeconds(40))).Values);
         await Assert.ThrowsAsync<ArgumentException>(() => delete.Delete(Array.Empty<(string, string, DateTime)>()));
+        var previousQuery = Service<IGetVariablesHistoryWithPreviousQuery>();
+        Assert.Equal(new[] { 4d, 1d }, Assert.Single(await previousQuery.Get(new[] { x }, T0.AddSeconds(15), T0.AddSeconds(40))).Values.Select(v => v.NumericValue));
+
+        // Two points stored with one inserted time are still two points.
+        await using (var connection = Service<IClickHouseConnectionProvider>().OpenConnection())
+        {
+            using var copy = new ClickHouseBulkCopy(connection) { DestinationTableName = "history", ColumnNames = new[] { "var", "original", "processed", "inserted", "quality", "nval", "is_deleted" } };
+            await copy.InitAsync();
+            await copy.WriteToServerAsync(new[] { 5, 25 }.Select(s => new object[] { SipHash.Hash("ha_pump", "z"), T0.AddSeconds(s), T0, T0.AddHours(1), 192L, (double)s, 0 }).ToArray());
+        }
+        Assert.Equal(new[] { 5d }, Assert.Single(await previousQuery.Get(new[] { new ObjectVariableName("ha_pump", "z") }, T0, T0.AddSeconds(10))).Values.Select(v => v.NumericValue));
     }
 
     [Fact]
@@ -112,6 +146,8 @@ public class HistoryTests
     [Fact]
     public async Task MetadataExportFollowsObjects()
     {
+        // The exporter creates its tables when it is activated.
+        await _silo.Client.GetGrain<IMetaInformationExporterGrain>(Guid.Empty).ClearDbAndFlushCache();
         await _silo.Client.GetGrain<IAttributeRegistryGrain>(Guid.Empty).CreateOrUpdateAttributeAsync(new("mx_serial", "Serial", AttributeDefinition.AttributeKind.Text));
         var variable = Var("x");
         variable.Attributes["mx_serial"] = "V-1";
@@ -119,8 +155,9 @@ public class HistoryTests
         await pump.CreateAsync(new CreateTechnoInstanceCommandModel { Attributes = { ["mx_serial"] = "A-1" }, Variables = { variable } });
 
         await Eventually.True(async () => (await Rows("SELECT obj_name, name FROM variable")).Any(r => (string)r[0] == "mx_pump"), "the variable is exported");
-        Assert.Contains(await Rows("SELECT object_name, attr_displayname, attr_val FROM object_attribute_value"),
-            r => (string)r[0] == "mx_pump" && (string)r[1] == "Serial" && (string)r[2] == "A-1");
+        // The flush writes the attribute tables after the variable table.
+        await Eventually.True(async () => (await Rows("SELECT object_name, attr_displayname, attr_val FROM object_attribute_value"))
+            .Any(r => (string)r[0] == "mx_pump" && (string)r[1] == "Serial" && (string)r[2] == "A-1"), "the object attribute is exported");
         Assert.Contains(await Rows("SELECT obj_name, attr_val FROM attribute_value"), r => (string)r[0] == "mx_pump" && (string)r[1] == "V-1");
 
         await pump.UpdateAsync(new UpdateTechnoCommandModel { Variables = new() { Var("x"), Var("z") } });
@@ -128,6 +165,14 @@ public class HistoryTests
 
         await pump.DeleteAsync();
         await Eventually.True(async () => (await Rows("SELECT obj_name FROM variable")).All(r => (string)r[0] != "mx_pump"), "the delete is exported");
+
+        // An exporter that could not reach the database when it was activated tries again.
+        await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
+        _silo.ClickHouseDown = true;
+        await Basic(_silo.Client, "mx_valve", new[] { Var("x") });
+        await Task.Delay(1000);
+        _silo.ClickHouseDown = false;
+        await Eventually.True(async () => (await Rows("SELECT obj_name FROM variable")).Any(r => (string)r[0] == "mx_valve"), "the object is exported once the database is back");
         await _silo.Client.GetGrain<IMetaInformationExporterGrain>(Guid.Empty).ClearDbAndFlushCache();
         Assert.DoesNotContain(await Rows("SELECT obj_name FROM variable"), r => (string)r[0] == "mx_pump");
     }

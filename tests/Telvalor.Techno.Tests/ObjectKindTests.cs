@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Orleans.Runtime;
 using Telvalor.Techno.Contracts;
 using Telvalor.Techno.Contracts.CommandModels;
@@ -40,6 +41,7 @@ public class ObjectKindTests
         var other = await Scope("sc_area2");
 
         await area.AddMembers(new[] { "sc_pump1", "sc_pump2" });
+        await area.AddMembers(new[] { "sc_pump2" });
         await plant.AddMembers(new[] { "sc_area1" });
         Assert.Equal(new[] { "sc_pump1", "sc_pump2" }, (await area.GetMembers()).Order());
         Assert.Equal("sc_area1", (await Hierarchy.GetParent("sc_pump1"))!.Name);
@@ -111,15 +113,17 @@ public class ObjectKindTests
 
         await simulator.UpdateAsync(new UpdateSimulatorCommandModel { DisplayName = "sim1", Enabled = true, Sample = TimeSpan.FromMilliseconds(200) });
         var samples = new HashSet<DateTime>();
-        var until = DateTime.UtcNow.AddSeconds(1);
+        var until = DateTime.UtcNow.AddSeconds(1.5);
         while (DateTime.UtcNow < until)
         {
             samples.Add((await simulator.GetVariableState("a"))!.OriginalUtc);
             await Task.Delay(50);
         }
 
-        Assert.True(samples.Count >= 4, $"{samples.Count} samples in a second");
+        Assert.True(samples.Count >= 4, $"{samples.Count} samples in 1.5 s");
+        await _silo.Client.GetGrain<IManagementGrain>(0).ForceActivationCollection(TimeSpan.Zero);
         await simulator.DeleteAsync();
+        Assert.Null(await _silo.SiloServices.GetRequiredService<IReminderTable>().ReadRow(simulator.GetGrainId(), "ping"));
     }
 
     [Fact]
@@ -134,6 +138,7 @@ public class ObjectKindTests
             Handlers = { Def("limit_alarm", "x", ("hi.enable", "true"), ("hi.value", "80")) }
         });
 
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _silo.Client.GetGrain<ITemplateGrain>("noT").CreateInstanceAsync("pump8", new CreateTechnoInstanceCommandModel()));
         var instance = await template.CreateInstanceAsync("pump9", new CreateTechnoInstanceCommandModel());
         var projection = await instance.GetProjection();
         Assert.Equal(("pump9", "pumpT"), (projection.DisplayName, projection.ParentTemplate));

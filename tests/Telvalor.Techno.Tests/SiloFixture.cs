@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using ClickHouseStandIn;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,19 +24,27 @@ public sealed class SiloFixture : IAsyncLifetime
 {
     private readonly MongoServer _mongo = new(0);
     private readonly ClickHouseServer _clickHouse = new(0);
+    private TcpRelay _clickHouseRelay = null!;
 
     public TestCluster Cluster { get; private set; } = null!;
     public IClusterClient Client => Cluster.Client;
     public IServiceProvider SiloServices => ((InProcessSiloHandle)Cluster.Primary).SiloHost.Services;
 
+    /// <summary>
+    /// While true, the silo can't reach ClickHouse.
+    /// </summary>
+    public bool ClickHouseDown { set => _clickHouseRelay.Down = value; }
+
     public async Task InitializeAsync()
     {
         _mongo.Start();
         _clickHouse.Start();
+        _clickHouseRelay = new TcpRelay(_clickHouse.Port);
         var builder = new TestClusterBuilder(1);
         builder.ConfigureHostConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
         {
-            ["Historian:ConnectionString"] = $"Host=127.0.0.1;Port={_clickHouse.Port}",
+            ["Historian:ConnectionString"] = $"Host=127.0.0.1;Port={_clickHouseRelay.Port}",
+            ["Historian:InMemoryBufferQueueSize"] = "1",
             ["Mongo:ConnectionString"] = $"mongodb://127.0.0.1:{_mongo.Port}",
             ["Mongo:Database"] = "techno"
         }));
@@ -48,6 +58,7 @@ public sealed class SiloFixture : IAsyncLifetime
     {
         await Cluster.StopAllSilosAsync();
         await Cluster.DisposeAsync();
+        _clickHouseRelay.Dispose();
         _clickHouse.Dispose();
         await _mongo.DisposeAsync();
     }
@@ -151,4 +162,87 @@ public static class Make
 
     public static async Task<double?> Number(this ITechnoInstanceGrain grain, string variable)
         => (await grain.GetVariableState(variable))?.Value.NumericValue;
+}
+
+/// <summary>
+/// Passes connections on to a port; while down it cuts them and refuses new ones.
+/// </summary>
+public sealed class TcpRelay : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly List<TcpClient> _open = new();
+    private readonly int _target;
+    private bool _down;
+
+    public TcpRelay(int target)
+    {
+        _target = target;
+        _listener.Start();
+        _ = AcceptLoop();
+    }
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public bool Down
+    {
+        set
+        {
+            lock (_open)
+            {
+                _down = value;
+                _open.ForEach(c => c.Dispose());
+                _open.Clear();
+            }
+        }
+    }
+
+    private async Task AcceptLoop()
+    {
+        while (true)
+        {
+            TcpClient client;
+            try
+            {
+                client = await _listener.AcceptTcpClientAsync();
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            var server = new TcpClient();
+            await server.ConnectAsync(IPAddress.Loopback, _target);
+            lock (_open)
+            {
+                if (_down)
+                {
+                    client.Dispose();
+                    server.Dispose();
+                    continue;
+                }
+
+                _open.AddRange(new[] { client, server });
+            }
+
+            _ = Pump(client, server);
+            _ = Pump(server, client);
+        }
+    }
+
+    private static async Task Pump(TcpClient from, TcpClient to)
+    {
+        try
+        {
+            await from.GetStream().CopyToAsync(to.GetStream());
+        }
+        catch (Exception)
+        {
+            // Cut.
+        }
+
+        from.Dispose();
+        to.Dispose();
+    }
+
+    public void Dispose() => _listener.Stop();
 }

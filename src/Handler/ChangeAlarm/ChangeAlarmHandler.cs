@@ -59,6 +59,12 @@ public sealed class ChangeAlarmHandler : AbstractHandler<ChangeAlarmDefinition, 
             {
                 yield break;
             }
+            else
+            {
+                // A value beyond the deadband is the new reference for the next comparison.
+                _state.LastValue = doubleValue;
+                yield return StateChangedResult;
+            }
         }
 
         // Every alarm goes to one stream keyed by the empty Guid, so all consumers share it.

@@ -114,8 +114,10 @@ public sealed class DeviationAlarmHandler : AbstractHandler<DeviationAlarmDefini
         var stream = StreamProvider.GetStream<AlarmMessage>(StreamId.Create("AlarmStream", Guid.Empty));
 
         // Strictly greater than: a deviation exactly equal to the tolerance counts as back in
-        // range.
-        if (Math.Abs(actualValue - targetValue) > limit.Tolerance)
+        // range. Raise only once the deviation passes the tolerance by more than the deadband, and
+        // clear only once it is back within the tolerance itself.
+        var deadband = level.Active ? 0d : _definition.ValueDeadband;
+        if (Math.Abs(actualValue - targetValue) > limit.Tolerance + deadband)
         {
             // Already raised: no repeat message while the value stays out of range.
             if (level.Active)

@@ -73,7 +73,8 @@ public sealed class LimitAlarmHandler : AbstractHandler<LimitAlarmDefinition, Li
         // Raise only once the value is past the limit by more than the deadband, and clear only
         // once it is back inside the limit line itself. With Hi 80 and deadband 2, 82.5 raises and
         // 80.5 keeps the alarm on.
-        if (isHi ? actualValue > limit.Value + _definition.ValueDeadband : actualValue < limit.Value - _definition.ValueDeadband)
+        var deadband = level.Active ? 0d : _definition.ValueDeadband;
+        if (isHi ? actualValue > limit.Value + deadband : actualValue < limit.Value - deadband)
         {
             // An already active level yields nothing, so a value that stays out of range produces
             // no repeated alarms.

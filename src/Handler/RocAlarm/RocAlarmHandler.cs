@@ -60,9 +60,11 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
                 yield break;
             }
 
-            // A reading that moves against the watched direction, or does not move, only rebases
-            // the value and time, so the rate is always measured from the last move away from it.
-            if ((isUp && actualValue <= level.LastValue.Value) || (!isUp && actualValue >= level.LastValue.Value))
+            // While no alarm is active, a reading that moves against the watched direction, or does
+            // not move, only rebases the value and time, so the rate is always measured from the
+            // last move away from it. An active alarm goes on to the rate check below, which clears
+            // it.
+            if (!level.Active && ((isUp && actualValue <= level.LastValue.Value) || (!isUp && actualValue >= level.LastValue.Value)))
             {
                 // jest zmiana wartosci ale w przeciwna strone niz patrzy alarm wiec aktualizujemy tylko wartosc i czas
                 level.LastValue = actualValue;

@@ -83,9 +83,10 @@ public sealed class ScalingHandler : AbstractHandler<ScalingHandlerDefinition, S
                 return false;
         }
 
-        if (definition.EnableScaling && definition.EnableRounding)
+        if (definition.EnableRounding)
         {
-            // DecimalDigits is only range-checked when scaling is also enabled.
+            // Rounding runs whether or not scaling is enabled, so DecimalDigits is range-checked
+            // whenever rounding is.
             if (definition.DecimalDigits is < 0 or > MaxDecimals)
                 return false;
         }

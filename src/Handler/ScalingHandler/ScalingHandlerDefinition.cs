@@ -22,7 +22,7 @@ public sealed class ScalingHandlerDefinition
 
     public bool EnableRounding { get; set; }
     /// <summary>
-    /// Held as long but validated to 0 to 15 when scaling and rounding are both enabled.
+    /// Held as long but validated to 0 to 15 when rounding is enabled.
     /// </summary>
     public long DecimalDigits { get; set; }
 

@@ -74,11 +74,12 @@ public class ScriptHandlerCompiler : IScriptHandlerCompiler
 
                 var emitResult = compilation.Emit(
                     peStream: ms,
-                    pdbStream: null,
+                    pdbStream: pdbStream,
                     xmlDocumentationStream: null,
                     win32Resources: null,
                     manifestResources: null,
-                    options: null);
+                    options: emitOptions,
+                    embeddedTexts: embeddedTexts);
 
                 if (!emitResult.Success)
                 {
@@ -98,8 +99,11 @@ public class ScriptHandlerCompiler : IScriptHandlerCompiler
                 ms.Seek(0, SeekOrigin.Begin);
                 pdbStream.Seek(0, SeekOrigin.Begin);
 
-                var assembly = AssemblyLoadContext.Default.LoadFromStream(ms, pdbStream);
-                var grainFactory = _serviceProvider.CreateScope().ServiceProvider.GetRequiredService<Orleans.IGrainFactory>();
+                // Each script gets its own collectible context, which is unloaded once nothing uses
+                // its executor any more.
+                var assembly = new AssemblyLoadContext(assemblyName, isCollectible: true).LoadFromStream(ms, pdbStream);
+                using var scope = _serviceProvider.CreateScope();
+                var grainFactory = scope.ServiceProvider.GetRequiredService<Orleans.IGrainFactory>();
                 var executorInstance = assembly.CreateInstance(
                     "ScriptHandler.ScriptExecutor",
                     false, BindingFlags.Instance | BindingFlags.Public, null, new object[]{ grainFactory.GetGrain<IProjectRegistryGrain>(Guid.Empty)},

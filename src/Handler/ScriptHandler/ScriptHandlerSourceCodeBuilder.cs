@@ -60,23 +60,23 @@ public static class ScriptHandlerSourceCodeBuilder
         """;
 
     private const string ObjectNamePropertyCodeTemplate =
-        """private string ObjectName { get; } = "@OBJECT_NAME";""";
+        """private string ObjectName { get; } = @OBJECT_NAME;""";
 
     private const string VariableNamePropertyCodeTemplate =
-        """private string VariableName { get; } = "@VARIABLE_NAME";""";
+        """private string VariableName { get; } = @VARIABLE_NAME;""";
     
     public static string Build(ScriptHandlerDefinition definition, string? objectName, string? variableName)
     {
         var objectNameProperty = "";
         if (!string.IsNullOrWhiteSpace(objectName))
         {
-            objectNameProperty = ObjectNamePropertyCodeTemplate.Replace("@OBJECT_NAME", SymbolDisplay.FormatLiteral(objectName, false));
+            objectNameProperty = ObjectNamePropertyCodeTemplate.Replace("@OBJECT_NAME", SymbolDisplay.FormatLiteral(objectName, true));
         }
 
         var variableNameProperty = "";
         if (!string.IsNullOrWhiteSpace(variableName))
         {
-            variableNameProperty = VariableNamePropertyCodeTemplate.Replace("@VARIABLE_NAME", SymbolDisplay.FormatLiteral(variableName, false));
+            variableNameProperty = VariableNamePropertyCodeTemplate.Replace("@VARIABLE_NAME", SymbolDisplay.FormatLiteral(variableName, true));
         }
 
         return definition.Kind switch

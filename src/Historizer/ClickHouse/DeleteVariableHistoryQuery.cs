@@ -1,3 +1,4 @@
+using System.Globalization;
 using ClickHouse.Client.Utility;
 using Telvalor.Techno.Contracts.Historizer.Models;
 using System.Text;
@@ -36,10 +37,10 @@ public class DeleteVariableHistoryQuery : IDeleteVariableHistoryQuery
         var utcNow = DateTime.UtcNow;
         var sql = $@"
             INSERT INTO history
-            SELECT * REPLACE('{utcNow.ToString(_dateTimeFormat)}' as inserted, 1 as is_deleted)
+            SELECT * REPLACE('{utcNow.ToString(_dateTimeFormat, CultureInfo.InvariantCulture)}' as inserted, 1 as is_deleted)
             FROM history
             WHERE var = {var}
-            AND original = '{originalTimestamp.ToString(_dateTimeFormat)}'";
+            AND original = '{originalTimestamp.ToString(_dateTimeFormat, CultureInfo.InvariantCulture)}'";
 
         await connection.ExecuteStatementAsync(sql);
     }
@@ -57,7 +58,7 @@ public class DeleteVariableHistoryQuery : IDeleteVariableHistoryQuery
         var utcNow = DateTime.UtcNow;
         var sql = new StringBuilder($@"
         INSERT INTO history
-        SELECT * REPLACE('{utcNow.ToString(_dateTimeFormat)}' as inserted, 1 as is_deleted)
+        SELECT * REPLACE('{utcNow.ToString(_dateTimeFormat, CultureInfo.InvariantCulture)}' as inserted, 1 as is_deleted)
         FROM history");
 
         sql.Append(" WHERE");
@@ -67,7 +68,7 @@ public class DeleteVariableHistoryQuery : IDeleteVariableHistoryQuery
         var wherePair = recordsToDelete.Select(x =>
         {
             ulong var = SipHash.Hash(x.objectName, x.varName);
-            return $" (var = {var} AND original = '{x.originalTimestamp.ToString(_dateTimeFormat)}')";
+            return $" (var = {var} AND original = '{x.originalTimestamp.ToString(_dateTimeFormat, CultureInfo.InvariantCulture)}')";
         });
         
         sql.AppendJoin(" OR", wherePair);

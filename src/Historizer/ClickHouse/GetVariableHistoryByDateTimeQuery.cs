@@ -1,3 +1,4 @@
+using System.Globalization;
 using ClickHouse.Client.Utility;
 using Telvalor.Techno.Contracts.Historizer.Models;
 using Telvalor.Techno.Contracts.Historizer.Queries;
@@ -39,13 +40,13 @@ public class GetVariableHistoryByDateTimeQuery : IGetVariableHistoryByDateTimeQu
         var varNameHash = SipHash.Hash(variableName.ObjectName, variableName.VarName).ToString();
         var commandText = SelectVariableHistorySql.Replace("@Table", "history", StringComparison.InvariantCulture)
             .Replace("@VarNameHash", varNameHash, StringComparison.InvariantCulture)
-            .Replace("@DateFrom", dateFromUtc.ToString(DateTimeFormat), StringComparison.InvariantCulture)
-            .Replace("@DateTo", dateToUtc.ToString(DateTimeFormat), StringComparison.InvariantCulture);
+            .Replace("@DateFrom", dateFromUtc.ToString(DateTimeFormat, CultureInfo.InvariantCulture), StringComparison.InvariantCulture)
+            .Replace("@DateTo", dateToUtc.ToString(DateTimeFormat, CultureInfo.InvariantCulture), StringComparison.InvariantCulture);
 
         var history = new VariableHistory(variableName, new List<VariableValue>());
 
         await using var connection = _clickHouseConnectionProvider.OpenConnection();
-        var reader = await connection.ExecuteReaderAsync(commandText);
+        using var reader = await connection.ExecuteReaderAsync(commandText);
         while (await reader.ReadAsync())
         {
             // Ordinals follow this SELECT, where quality is column 2 and inserted is column 3,

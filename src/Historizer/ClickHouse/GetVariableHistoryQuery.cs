@@ -36,7 +36,7 @@ public class GetVariableHistoryQuery : IGetVariableHistoryQuery
         var history = new VariableHistory(variableName, new List<VariableValue>());
 
         await using var connection = _clickHouseConnectionProvider.OpenConnection();
-        var reader = await connection.ExecuteReaderAsync(commandText);
+        using var reader = await connection.ExecuteReaderAsync(commandText);
         while (await reader.ReadAsync())
         {
             // Ordinals must match this SELECT: inserted is column 2 and quality is column 3.

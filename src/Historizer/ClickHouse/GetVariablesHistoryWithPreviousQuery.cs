@@ -1,3 +1,4 @@
+using System.Globalization;
 using ClickHouse.Client.Utility;
 using Telvalor.Techno.Contracts.Historizer.Models;
 using Telvalor.Techno.Contracts.Historizer.Queries;
@@ -14,7 +15,7 @@ public class GetVariablesHistoryWithPreviousQuery : IGetVariablesHistoryWithPrev
     private const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss";
 
     private const string SelectSql =
-        "SELECT\n    a.var, \n    a.original,\n    a.processed,\n    a.quality,\n    a.nval,\n    a.sval,\n    a.inserted\nFROM \"@Table\" a\nINNER JOIN (\n       SELECT\n        var, original,\n        MAX(inserted) as last_inserted\n    FROM \"@Table\"\n    GROUP BY original, var\n    HAVING\n         var = '@VarHash'\n         AND original >= '@DateFrom'\n         AND original < '@DateTo') b ON a.var = b.var AND a.inserted = b.last_inserted\nORDER BY original ASC\nUNION ALL \nSELECT TOP 1\n    a.var, \n    a.original,\n    a.processed,\n    a.quality,\n    a.nval,\n    a.sval,\n    a.inserted\nFROM \"@Table\" a\nINNER JOIN (\n       SELECT\n        var, original,\n        MAX(inserted) as last_inserted\n    FROM \"@Table\"\n    GROUP BY original, var\n    HAVING\n         var = '@VarHash'\n         AND original < '@DateFrom') b ON a.var = b.var AND a.inserted = b.last_inserted\nORDER BY original DESC;\n";
+        "SELECT\n    a.var, \n    a.original,\n    a.processed,\n    a.quality,\n    a.nval,\n    a.sval,\n    a.inserted\nFROM \"@Table\" a\nINNER JOIN (\n       SELECT\n        var, original,\n        MAX(inserted) as last_inserted\n    FROM \"@Table\"\n    GROUP BY original, var\n    HAVING\n         var = '@VarHash'\n         AND original >= '@DateFrom'\n         AND original < '@DateTo'\n         AND argMax(is_deleted, inserted) == 0) b ON a.var = b.var AND a.original = b.original AND a.inserted = b.last_inserted\nORDER BY original ASC\nUNION ALL \nSELECT TOP 1\n    a.var, \n    a.original,\n    a.processed,\n    a.quality,\n    a.nval,\n    a.sval,\n    a.inserted\nFROM \"@Table\" a\nINNER JOIN (\n       SELECT\n        var, original,\n        MAX(inserted) as last_inserted\n    FROM \"@Table\"\n    GROUP BY original, var\n    HAVING\n         var = '@VarHash'\n         AND original < '@DateFrom'\n         AND argMax(is_deleted, inserted) == 0) b ON a.var = b.var AND a.original = b.original AND a.inserted = b.last_inserted\nORDER BY original DESC;\n";
 
     private readonly IClickHouseConnectionProvider _clickHouseConnectionProvider;
 
@@ -39,7 +40,7 @@ public class GetVariablesHistoryWithPreviousQuery : IGetVariablesHistoryWithPrev
                 var request =
                     CreateRequest(SipHash.Hash(variable.ObjectName, variable.VarName), dateFromUtc, dateToUtc);
 
-                var reader = await connection.ExecuteReaderAsync(request);
+                using var reader = await connection.ExecuteReaderAsync(request);
 
                 // A variable with no rows still gets an entry, with empty Values.
                 var variableHistory = new VariableHistory(variable,
@@ -83,8 +84,8 @@ public class GetVariablesHistoryWithPreviousQuery : IGetVariablesHistoryWithPrev
         var req = SelectSql
             .Replace("@Table", "history", StringComparison.InvariantCulture)
             .Replace("@VarHash", varHash.ToString(), StringComparison.InvariantCulture)
-            .Replace("@DateFrom", dateFromUtc.ToString(DateTimeFormat), StringComparison.InvariantCulture)
-            .Replace("@DateTo", dateToUtc.ToString(DateTimeFormat), StringComparison.InvariantCulture);
+            .Replace("@DateFrom", dateFromUtc.ToString(DateTimeFormat, CultureInfo.InvariantCulture), StringComparison.InvariantCulture)
+            .Replace("@DateTo", dateToUtc.ToString(DateTimeFormat, CultureInfo.InvariantCulture), StringComparison.InvariantCulture);
 
         return req;
     }

@@ -35,18 +35,6 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
 
     public async Task CreateHandbookAsync(HandbookNode handBook)
     {
-        // Nothing has been stored yet, so the registry itself is announced before its first
-        // handbook is written.
-        if (!_state.RecordExists)
-        {
-            await this.EmitEventAsync(new HandbookRegistryCreatedEvent(
-                _state.State.Name,
-                typeof(HandbookRegistryGrain).FullName!,
-                _state.State.DisplayName,
-                _state.State.Description,
-                _state.State.CreatedUtc));
-        }
-
         // Names must be unique across the whole tree, root included, not just among siblings: a
         // root "A" with a child "A" is rejected.
         if (!CheckHandbookStructure(handBook))
@@ -59,6 +47,18 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
         if (_state.State.Handbooks.Any(x => x.Name == handBook.Name))
         {
             throw new ArgumentException($"{handBook.Name} already exists in the project");
+        }
+
+        // Nothing has been stored yet, so once the first handbook is accepted the registry itself
+        // is announced, before that handbook is written.
+        if (!_state.RecordExists)
+        {
+            await this.EmitEventAsync(new HandbookRegistryCreatedEvent(
+                _state.State.Name,
+                typeof(HandbookRegistryGrain).FullName!,
+                _state.State.DisplayName,
+                _state.State.Description,
+                _state.State.CreatedUtc));
         }
 
         _state.State.Handbooks.Add(handBook.Map());
@@ -91,9 +91,9 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
     {
         var node = GetHandbookNodeOrThrow(handBookName, parentNode, out var handBook, out _);
 
-        // The whole handbook is searched, not only the parent, to keep the tree-wide name
-        // uniqueness that CheckHandbookStructure enforces.
-        if (handBook.GetChildNodeRecursively(name, out var _) is not null)
+        // The whole handbook is searched, root included, not only the parent, to keep the tree-wide
+        // name uniqueness that CheckHandbookStructure enforces.
+        if (name == handBook.Name || handBook.GetChildNodeRecursively(name, out var _) is not null)
         {
             throw new ArgumentException($"Node {name} already exists in {handBookName}");
         }

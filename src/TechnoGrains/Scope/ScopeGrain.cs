@@ -192,13 +192,17 @@ public class ScopeGrain : Grain, IScopeGrain, IAsyncObserver<AlarmMessage>
         }
         
         // Detaching happens before adding. If this scope is already the parent, the member is
-        // removed and then added back, and the hierarchy is updated again.
+        // removed and then added back, and the hierarchy is updated again; that removal is a local
+        // call, as this grain can't answer a call to itself while it runs this one.
         foreach (var member in memberNames)
         {
             var currentParent = await hierarchy.GetParent(member);
             if (currentParent != null)
             {
-                await GrainFactory.GetGrain<IScopeGrain>(currentParent.Name).RemoveMember(new[] { member });
+                if (currentParent.Name == State.Name)
+                    await RemoveMember(new[] { member });
+                else
+                    await GrainFactory.GetGrain<IScopeGrain>(currentParent.Name).RemoveMember(new[] { member });
                 await hierarchy.OnTechnoParentRemoved(member);
             }
         }

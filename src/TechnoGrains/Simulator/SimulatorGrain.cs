@@ -131,8 +131,9 @@ public class SimulatorGrain(
     public async Task DeleteAsync()
     {
         // Timer and reminder are stopped before the existence check, so even a delete that then
-        // throws leaves no generation running.
+        // throws leaves no generation running. After a reactivation the reminder is looked up.
         _timer?.Dispose();
+        _reminder ??= await this.GetReminder("ping");
         if(_reminder is not null)
         {
             await this.UnregisterReminder(_reminder);

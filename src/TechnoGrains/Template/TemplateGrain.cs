@@ -103,8 +103,8 @@ public class TemplateGrain : Grain, ITemplateGrain {
     }
 
     public async Task<ITechnoInstanceGrain> CreateInstanceAsync(string name, CreateTechnoInstanceCommandModel model) {
-        // No existence check here; the kind comes straight from state, so calling this on an
-        // uncreated template uses empty values.
+        // The kind comes from state, so an uncreated template is refused like in the other calls.
+        _state.ThrowIfStateIncorrect();
         var grainInterface = await _kindResolver.GetGrainInterfaceForKind(State.Kind);
         var grain = GrainFactory.GetGrain(grainInterface, name) as ITechnoInstanceGrain;
 
