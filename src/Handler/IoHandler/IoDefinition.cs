@@ -7,7 +7,6 @@ namespace Telvalor.Techno.Handler.IoHandler;
 /// </summary>
 public sealed class IoDefinition
 {
-    #region Frozen
     public bool EnableReadFrom { get; set; }
 
     /// <summary>
@@ -20,5 +19,4 @@ public sealed class IoDefinition
     public long SignalQualityBand { get; set; }
 
     public string? ComparisonVariant { get; set; }
-    #endregion
 }

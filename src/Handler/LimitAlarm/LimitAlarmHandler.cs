@@ -16,7 +16,6 @@ namespace Telvalor.Techno.Handler.LimitAlarm;
 
 public sealed class LimitAlarmHandler : AbstractHandler<LimitAlarmDefinition, LimitAlarmState>
 {
-    #region Frozen
     public const string Kind = "limit_alarm";
 
     public override string HandlerKind => Kind;
@@ -24,7 +23,6 @@ public sealed class LimitAlarmHandler : AbstractHandler<LimitAlarmDefinition, Li
     public override HandlerParam[] HandlerParams => Params;
 
     public override int HandlerPriority => 100;
-    #endregion
 
     public LimitAlarmHandler()
     {
@@ -45,7 +43,6 @@ public sealed class LimitAlarmHandler : AbstractHandler<LimitAlarmDefinition, Li
 
     public override async IAsyncEnumerable<IVariableHandlerResult> ProcessVariableValue(ProcessingVariableValue value)
     {
-        #region Should not be changed
         // Non-numeric values are ignored and leave both levels unchanged.
         if (!value.ActualValue.TryGetNumericValue(out var actualValue))
             yield break;
@@ -56,10 +53,8 @@ public sealed class LimitAlarmHandler : AbstractHandler<LimitAlarmDefinition, Li
 
         await foreach (var result in ProcessLimit(actualValue, value.Name, _definition.Lo, _state.Lo, isHi: false))
             yield return result;
-        #endregion
     }
 
-    #region Custom Logic
     async IAsyncEnumerable<IVariableHandlerResult> ProcessLimit(
         double actualValue, string variableName, LimitAlarmDefinition.Limit limit, LimitAlarmState.Level level,
         bool isHi)
@@ -128,9 +123,7 @@ public sealed class LimitAlarmHandler : AbstractHandler<LimitAlarmDefinition, Li
             yield return StateChangedResult;
         }
     }
-    #endregion
 
-    #region Frozen
     public static HandlerParam[] Params = new HandlerParam[]
     {
         DoubleParam("valuedeadband", "0"),
@@ -146,5 +139,4 @@ public sealed class LimitAlarmHandler : AbstractHandler<LimitAlarmDefinition, Li
         IntegerParam("lo.priority", "500"),
         StringParam("lo.message", "Low alarm message")
     };
-    #endregion
 }

@@ -8,23 +8,19 @@ namespace Telvalor.Techno.Handler.LimitAlarm;
 /// </summary>
 public sealed class LimitAlarmState
 {
-    #region Frozen
     public Level Hi { get; set; } = new Level();
 
     public Level Lo { get; set; } = new Level();
-    #endregion
 
     #region Sub Types
     public class Level
     {
-        #region Frozen
         public bool Active { get; set; }
 
         /// <summary>
         /// Only meaningful while Active. The value is kept after clearing.
         /// </summary>
         public Guid AlarmId { get; set; }
-        #endregion
     }
     #endregion
 }

@@ -56,7 +56,7 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
             if (!level.LastValue.HasValue) {
                 level.LastValue = actualValue;
                 level.LastTime = DateTime.UtcNow;
-                yield return (IVariableHandlerResult)StateChangedResult;
+                yield return StateChangedResult;
                 yield break;
             }
 
@@ -70,7 +70,7 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
                 level.LastValue = actualValue;
                 level.LastTime = DateTime.UtcNow;
 
-                yield return (IVariableHandlerResult)StateChangedResult;
+                yield return StateChangedResult;
                 yield break;
             }
 
@@ -99,7 +99,7 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
 
             // State is reported before any stream publish, so the new base is kept even if
             // publishing fails.
-            yield return (IVariableHandlerResult)StateChangedResult;
+            yield return StateChangedResult;
 
             var exchange = StreamProvider.GetStream<AlarmMessage>(StreamId.Create("AlarmStream", Guid.Empty));
 
@@ -113,7 +113,7 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
                 // A fresh id per set; the matching clear reuses it, so the two messages pair up on
                 // the stream.
                 level.AlarmId = Guid.NewGuid();
-                yield return (IVariableHandlerResult)StateChangedResult;
+                yield return StateChangedResult;
 
                 var msg = new AlarmMessage {
                     AlarmId = level.AlarmId,
@@ -128,7 +128,7 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
 
                 await exchange.OnNextAsync(msg);
 
-                yield return (IVariableHandlerResult)new AlarmResult(msg);
+                yield return new AlarmResult(msg);
 
             } else {
                 // The alarm clears on the first rate at or below the threshold, with no
@@ -148,11 +148,11 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
 
                 await exchange.OnNextAsync(msg);
 
-                yield return (IVariableHandlerResult)new AlarmResult(msg);
+                yield return new AlarmResult(msg);
  
                 // Active is reset only after the clear has been published.
                 level.Active = false;
-                yield return (IVariableHandlerResult)StateChangedResult;
+                yield return StateChangedResult;
             }
         }
     }
@@ -171,14 +171,12 @@ public sealed class RocAlarmHandler : AbstractHandler<RocAlarmDefinition, RocAla
 
         // Up is processed fully before down. Each keeps its own base, so the two can set and clear
         // independently.
-        var upResult = ProcessLevel(actualValue, value.Name, _definition.Up, _state.Up, true);
-        await foreach (var result in upResult)
+        await foreach (var result in ProcessLevel(actualValue, value.Name, _definition.Up, _state.Up, true))
         {
             yield return result;
         }
 
-        var downResult = ProcessLevel(actualValue, value.Name, _definition.Down, _state.Down, false);
-        await foreach (var result in downResult)
+        await foreach (var result in ProcessLevel(actualValue, value.Name, _definition.Down, _state.Down, false))
         {
             yield return result;
         }

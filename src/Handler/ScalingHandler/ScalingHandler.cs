@@ -55,7 +55,7 @@ public sealed class ScalingHandler : AbstractHandler<ScalingHandlerDefinition, S
                 _state.LastValue = dvalue;
                 yield return StateChangedResult;
             }
-            else if (Math.Abs((double)dvalue - (double)_state.LastValue)  >= _definition.ValueDeadband)
+            else if (Math.Abs(dvalue - (double)_state.LastValue)  >= _definition.ValueDeadband)
             {
                 _state.LastValue = dvalue;
                 yield return StateChangedResult;

@@ -51,8 +51,8 @@ public class ScriptHandler : AbstractHandler<ScriptHandlerDefinition, ScriptHand
         {
             switch (_definition.Kind)
             {
-                case "Numeric" when value.ActualValue.TryGetNumericValue(out var numerValue):
-                    if (await _scriptExecutor.ExecuteAsync(numerValue) is { } numericResult)
+                case "Numeric" when value.ActualValue.TryGetNumericValue(out var numericValue):
+                    if (await _scriptExecutor.ExecuteAsync(numericValue) is { } numericResult)
                     {
                         value.ActualValue = new Variant(numericResult);
                         yield break;

@@ -52,17 +52,14 @@ public class ScriptHandlerCompiler : IScriptHandlerCompiler
             var encoding = Encoding.UTF8;
 
             var symbolsName = Path.ChangeExtension(assemblyName, ".pdb");
-            var tsourceCode = sourceCode.Trim();
-            var buffer = encoding.GetBytes(tsourceCode);
+            var buffer = encoding.GetBytes(sourceCode.Trim());
             var sourceText = SourceText.From(buffer, buffer.Length, encoding, canBeEmbedded: true);
             var syntaxTree = SyntaxFactory.ParseSyntaxTree(sourceText, path: RootPath);
-
-            var optimizationLevel = OptimizationLevel.Release;
 
             var compilation = CSharpCompilation.Create(assemblyName).WithOptions(
                 new CSharpCompilationOptions(
                     OutputKind.DynamicallyLinkedLibrary,
-                    optimizationLevel: optimizationLevel)).WithReferences(References).AddSyntaxTrees(syntaxTree);
+                    optimizationLevel: OptimizationLevel.Release)).WithReferences(References).AddSyntaxTrees(syntaxTree);
 
             using MemoryStream ms = new(), pdbStream = new();
             {
