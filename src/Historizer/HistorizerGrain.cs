@@ -57,8 +57,7 @@ namespace Telvalor.Techno.Historizer
       _maxVarMessagesToStore = options.Value.InMemoryBufferQueueSize;
       _maxStreamBatchSize = options.Value.MaxStreamBatchSize;
       _taskScheduler = TaskScheduler.Current;
-      var provider = this.GetStreamProvider("StreamProvider");
-      _variableStream = provider.GetStream<VariableMessage>(StreamId.Create("VariableStream", Guid.Empty));
+      _variableStream = this.GetStreamProvider("StreamProvider").GetStream<VariableMessage>(StreamId.Create("VariableStream", Guid.Empty));
     }
 
     public override async Task OnActivateAsync(CancellationToken cancellationToken)

@@ -28,8 +28,7 @@ namespace Telvalor.Techno.Historizer
             {
                 foreach (var variableName in variablesList)
                 {
-                    ulong varHash = SipHash.Hash(objectId, variableName);
-                    _variablesCache.Add(varHash);
+                    _variablesCache.Add(SipHash.Hash(objectId, variableName));
                 }
             }
         }
@@ -96,8 +95,7 @@ namespace Telvalor.Techno.Historizer
 
             if (variables.Add(variableName))
             {
-                ulong varHash = SipHash.Hash(objectName, variableName);
-                _variablesCache.Add(varHash);
+                _variablesCache.Add(SipHash.Hash(objectName, variableName));
                 
                 return true;
             }
@@ -112,8 +110,7 @@ namespace Telvalor.Techno.Historizer
             
             if (variables.Remove(variableName))
             {
-                ulong varHash = SipHash.Hash(objectName, variableName);
-                _variablesCache.Remove(varHash);
+                _variablesCache.Remove(SipHash.Hash(objectName, variableName));
                 
                 return true;
             }
@@ -139,8 +136,7 @@ namespace Telvalor.Techno.Historizer
                 {
                     needsSave = true;
                     
-                    ulong varHash = SipHash.Hash(objectName, variableName);
-                    _variablesCache.Remove(varHash);
+                    _variablesCache.Remove(SipHash.Hash(objectName, variableName));
                 }
             }
 
@@ -160,8 +156,7 @@ namespace Telvalor.Techno.Historizer
 
             foreach (var variableName in variables)
             {
-                ulong varHash = SipHash.Hash(objectName, variableName);
-                _variablesCache.Remove(varHash);
+                _variablesCache.Remove(SipHash.Hash(objectName, variableName));
             }
 
             return true;

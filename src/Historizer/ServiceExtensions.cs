@@ -34,9 +34,9 @@ public static class ServiceExtensions
         // rather than on first query.
         services
             .AddOptions<HistorianSection>()
-            .BindConfiguration("Historian")
+            .BindConfiguration(HistorianSection.SectionName)
             .Validate<IConfiguration>(
-                (_, configuration) => configuration.GetSection("Historian").Exists(),
+                (_, configuration) => configuration.GetSection(HistorianSection.SectionName).Exists(),
                 "Historian: Historian section is missing")
             .Validate(
                 section => !string.IsNullOrWhiteSpace(section.ConnectionString),

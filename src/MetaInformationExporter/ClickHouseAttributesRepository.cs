@@ -78,15 +78,15 @@ PRIMARY KEY ({IdColumn})";
 
 
       await using var connection = _clickHouseConnectionProvider.OpenConnection();
-      using var bulkCopyInterface = new ClickHouseBulkCopy(connection)
+      using var bulkCopy = new ClickHouseBulkCopy(connection)
       {
          DestinationTableName = TableName,
          ColumnNames = tableColumns
       };
 
       // InitAsync reads the column types from the server before any rows are written.
-      await bulkCopyInterface.InitAsync();
-      await bulkCopyInterface.WriteToServerAsync(values);
+      await bulkCopy.InitAsync();
+      await bulkCopy.WriteToServerAsync(values);
    }
 
    public async Task DeleteAllAsync()

@@ -82,7 +82,7 @@ public class ClickHouseObjectAttributesRepository : IObjectAttributesRepository
 
         await using var connection = _clickHouseConnectionProvider.OpenConnection();
 
-        using var bulkCopyInterface = new ClickHouseBulkCopy(connection)
+        using var bulkCopy = new ClickHouseBulkCopy(connection)
         {
             DestinationTableName = TableName,
             ColumnNames = columnNames
@@ -90,15 +90,13 @@ public class ClickHouseObjectAttributesRepository : IObjectAttributesRepository
 
         // Loads the destination column types from the server before writing, so WriteToServerAsync
         // needs it first.
-        await bulkCopyInterface.InitAsync();
-        await bulkCopyInterface.WriteToServerAsync(values);
+        await bulkCopy.InitAsync();
+        await bulkCopy.WriteToServerAsync(values);
     }
 
     public async Task DeleteAll()
     {
-        // Table name is written literally here rather than from TableName, so both must be kept in
-        // sync.
-        string query = $"TRUNCATE TABLE IF EXISTS object_attribute_value {_cluster}";
+        string query = $"TRUNCATE TABLE IF EXISTS {TableName} {_cluster}";
 
         await using var connection = _clickHouseConnectionProvider.OpenConnection();
 

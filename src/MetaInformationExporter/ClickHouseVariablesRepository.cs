@@ -61,15 +61,15 @@ PRIMARY KEY ({VarHashColumn})";
       
       await using var connection = _clickHouseConnectionProvider.OpenConnection();
         
-      using var bulkCopyInterface = new ClickHouseBulkCopy(connection)
+      using var bulkCopy = new ClickHouseBulkCopy(connection)
       {
         DestinationTableName = TableName,
         ColumnNames = columns
       };
       
       // Must complete before WriteToServerAsync can send rows.
-      await bulkCopyInterface.InitAsync();
-      await bulkCopyInterface.WriteToServerAsync(values);
+      await bulkCopy.InitAsync();
+      await bulkCopy.WriteToServerAsync(values);
     }
 
     public async Task DeleteAllAsync()

@@ -20,10 +20,9 @@ public class GetVariablesHistoryByDateTimeQuery : IGetVariablesHistoryByDateTime
     {
         var result = new List<VariableHistory>();
         // Sequential awaits: total time grows with the number of variables.
-        foreach (var ovn in variables)
+        foreach (var variable in variables)
         {
-            var history = await _query.Get(ovn, fromUtc, toUtc);
-            result.Add(history);
+            result.Add(await _query.Get(variable, fromUtc, toUtc));
         }
 
         return result;

@@ -81,12 +81,10 @@ public class GetVariablesHistoryWithPreviousQuery : IGetVariablesHistoryWithPrev
         DateTime dateToUtc)
     {
         // Placeholders are replaced as plain text, not bound as parameters.
-        var req = SelectSql
+        return SelectSql
             .Replace("@Table", "history", StringComparison.InvariantCulture)
             .Replace("@VarHash", varHash.ToString(), StringComparison.InvariantCulture)
             .Replace("@DateFrom", dateFromUtc.ToString(DateTimeFormat, CultureInfo.InvariantCulture), StringComparison.InvariantCulture)
             .Replace("@DateTo", dateToUtc.ToString(DateTimeFormat, CultureInfo.InvariantCulture), StringComparison.InvariantCulture);
-
-        return req;
     }
 }

@@ -111,16 +111,16 @@ namespace Telvalor.Techno.Historizer.ClickHouse {
 
             await using ClickHouseConnection connection = _clickHouseConnectionProvider.OpenConnection();
 
-            using ClickHouseBulkCopy bulkCopyInterface = new ClickHouseBulkCopy(connection) {
+            using ClickHouseBulkCopy bulkCopy = new ClickHouseBulkCopy(connection) {
                 DestinationTableName = tableName,
                 ColumnNames = columns
             };
 
             // InitAsync must run before WriteToServerAsync; it prepares the bulk copy for the
             // destination table.
-            await bulkCopyInterface.InitAsync();
-            await bulkCopyInterface.WriteToServerAsync(objects);
-            return bulkCopyInterface.RowsWritten;
+            await bulkCopy.InitAsync();
+            await bulkCopy.WriteToServerAsync(objects);
+            return bulkCopy.RowsWritten;
         }
     }
 }
