@@ -68,13 +68,13 @@ public static class ServiceExtensions
         // Variable handler implementations
         //
         services.AddSingleton<IScriptHandlerCompiler, ScriptHandlerCompiler>();
-        services.AddVariableHandler<IoHandler>("io");
-        services.AddVariableHandler<LimitAlarmHandler>("limit_alarm");
-        services.AddVariableHandler<ChangeAlarmHandler>("change_alarm");
-        services.AddVariableHandler<RocAlarmHandler>("roc_alarm");
-        services.AddVariableHandler<DeviationAlarmHandler>("deviation_alarm");
-        services.AddVariableHandler<ScalingHandler>("scaling");
-        services.AddVariableHandler<ScriptHandler>("script");
+        services.AddVariableHandler<IoHandler>(IoHandler.Kind);
+        services.AddVariableHandler<LimitAlarmHandler>(LimitAlarmHandler.Kind);
+        services.AddVariableHandler<ChangeAlarmHandler>(ChangeAlarmHandler.Kind);
+        services.AddVariableHandler<RocAlarmHandler>(RocAlarmHandler.Kind);
+        services.AddVariableHandler<DeviationAlarmHandler>(DeviationAlarmHandler.Kind);
+        services.AddVariableHandler<ScalingHandler>(ScalingHandler.Kind);
+        services.AddVariableHandler<ScriptHandler>(ScriptHandler.Kind);
         //
         //////////////////////////////////////////////////////////////////
         return services;

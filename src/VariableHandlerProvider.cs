@@ -295,7 +295,7 @@ public class VariableHandlerProvider
     {
         if (variables.Count > 0)
         {
-            var varioableMessages = variables.Select(x =>
+            var variableMessages = variables.Select(x =>
                 new VariableMessage
                 {
                     SipHash = SipHash.Hash(_state.Name, x.Name),
@@ -311,7 +311,7 @@ public class VariableHandlerProvider
                 })
                 .ToArray();
 
-            await Shared.StreamExtensions.OnNextBatchAsync(_variableStream, varioableMessages, 128, null, 84996);
+            await Shared.StreamExtensions.OnNextBatchAsync(_variableStream, variableMessages, 128, null, 84996);
         }
     }
 

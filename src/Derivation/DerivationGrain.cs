@@ -83,11 +83,9 @@ namespace Telvalor.Techno.Derivation
         {
             // Null or empty filter text returns every document; anything else is treated as a
             // regular expression.
-            var result = string.IsNullOrEmpty(filterText)
+            return string.IsNullOrEmpty(filterText)
                 ? await GetDetailsCore()
                 : await GetDetailsCoreFiltered(filterText);
-            
-            return result;
         }
 
         public async Task<IReadOnlyList<DerivationItemDetails>> GetDerivedByTemplateName

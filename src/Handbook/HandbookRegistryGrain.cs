@@ -113,7 +113,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
     public async Task<HandbookNode> ReadHandbookNodeHierarchyAsync(string handBookName, string nodeName = null)
     {
         await Task.CompletedTask;
-        return GetHandbookNodeOrThrow(handBookName, nodeName, out var hb, out _).Map();
+        return GetHandbookNodeOrThrow(handBookName, nodeName, out _, out _).Map();
     }
 
     public async Task<string> ReadHandbookNodeValueOrDefaultAsync(string handBookName, string nodeName)
@@ -125,7 +125,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
         {
             return GetHandbookNodeOrThrow(
                 handBookName, nodeName, 
-                out var hb, out _).Value;
+                out _, out _).Value;
         }
         catch
         {
@@ -137,7 +137,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
     {
         var node = GetHandbookNodeOrThrow(
             handBookName, name, 
-            out var hb, out _);
+            out _, out _);
 
         node.Value = newValue;
         await _state.WriteStateAsync();

@@ -31,23 +31,18 @@ public class HierarchyGrain : Grain, IHierarchyGrain {
     }
 
     public async Task<IReadOnlyList<HierarchyItemDetails>> GetDetails(string? filterText = null) {
-        IReadOnlyList<HierarchyItemDetails> result;
         if (string.IsNullOrEmpty(filterText)) {
-            result = await GetDetailsCore();
-        } else {
-            result = await GetDetailsCoreFiltered(filterText);
+            return await GetDetailsCore();
         }
 
-        return result;
+        return await GetDetailsCoreFiltered(filterText);
     }
 
     public async Task<IReadOnlyList<HierarchyItemDetails>> GetScopeChildren(string scopeName) {
         FilterDefinition<HierarchyDetailsDocument> filter =
             Builders<HierarchyDetailsDocument>.Filter.Where(x => x.Ancestors.Contains(scopeName));
 
-        IFindFluent<HierarchyDetailsDocument, HierarchyDetailsDocument> items = _documents.Find(filter);
-
-        IReadOnlyList<HierarchyDetailsDocument> children = await items.ToListAsync();
+        IReadOnlyList<HierarchyDetailsDocument> children = await _documents.Find(filter).ToListAsync();
 
         return children.Select(x => x.Map()).ToArray();
     }
@@ -203,9 +198,7 @@ public class HierarchyGrain : Grain, IHierarchyGrain {
         FilterDefinition<HierarchyDetailsDocument> filter =
             Builders<HierarchyDetailsDocument>.Filter.Or(nameFilter, displayNameFilter);
 
-        IFindFluent<HierarchyDetailsDocument, HierarchyDetailsDocument> items = _documents.Find(filter);
-
-        IReadOnlyList<HierarchyDetailsDocument> filtered = await items.ToListAsync();
+        IReadOnlyList<HierarchyDetailsDocument> filtered = await _documents.Find(filter).ToListAsync();
 
         if (filtered.Count == 0) {
             return Array.Empty<HierarchyItemDetails>();
@@ -218,9 +211,7 @@ public class HierarchyGrain : Grain, IHierarchyGrain {
         FilterDefinition<HierarchyDetailsDocument> ancestorsFilter =
             Builders<HierarchyDetailsDocument>.Filter.In(x => x.Name, ancestors);
 
-        IFindFluent<HierarchyDetailsDocument, HierarchyDetailsDocument> ancestorsCursor = _documents.Find(ancestorsFilter);
-
-        IReadOnlyList<HierarchyDetailsDocument> ancestorsDocuments = await ancestorsCursor.ToListAsync();
+        IReadOnlyList<HierarchyDetailsDocument> ancestorsDocuments = await _documents.Find(ancestorsFilter).ToListAsync();
 
         // DistinctBy keeps the first entry per name, so a match that is also an ancestor appears
         // once.

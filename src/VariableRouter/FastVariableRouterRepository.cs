@@ -54,12 +54,12 @@ internal sealed class FastVariableRouterRepository
     {
         // Add the path in the in-memory cache.
         _cache.TryAdd(sourceObjectName, new Dictionary<string, List<RouterDestination>>());
-        var x = _cache[sourceObjectName];
+        var variables = _cache[sourceObjectName];
         
         // The same destination added twice is kept twice, and gets a second document with a new
         // id.
-        x.TryAdd(sourceVariableName, new List<RouterDestination>());
-        x[sourceVariableName]
+        variables.TryAdd(sourceVariableName, new List<RouterDestination>());
+        variables[sourceVariableName]
             .Add(new RouterDestination(destinationObjectName, destinationVariableName, destinationStreamNamespace));
 
         // Add the document in the persistence layer.

@@ -38,7 +38,7 @@ public class VariableRouterGrain : Orleans.Grain, IVariableRouterGrain, IAsyncBa
         _log = log;
         _grainFactory = grainFactory;
         _streamNamespaceResolver = streamNamespaceResolver;
-        _ioHandler = services.GetRequiredServiceByKey<string, IVariableHandler>("io");
+        _ioHandler = services.GetRequiredServiceByKey<string, IVariableHandler>(IoHandler.Kind);
         _repository = new FastVariableRouterRepository(repository);
     }
 

@@ -163,18 +163,14 @@ public class BasicGrain : Grain, IBasicGrain
     {
         _state.ThrowIfStateIncorrect();
 
-        var variableStates = await _handlerProvider.GetVariableStates();
-
-        return variableStates;
+        return await _handlerProvider.GetVariableStates();
     }
 
     public async Task<VariableState?> GetVariableState(string variableName)
     {
         _state.ThrowIfStateIncorrect();
 
-        var variableState = await _handlerProvider.GetVariableState(variableName);
-
-        return variableState;
+        return await _handlerProvider.GetVariableState(variableName);
     }
 
     public Task<IReadOnlyCollection<AlarmMessage>> GetActiveAlarms()

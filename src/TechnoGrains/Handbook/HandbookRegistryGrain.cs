@@ -63,8 +63,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
 
         _state.State.Handbooks.Add(handBook.Map());
         await _state.WriteStateAsync();
-        var @event = new HandbookAddedEvent(_state.State.Name, typeof(HandbookRegistryGrain).FullName!, handBook);
-        await this.EmitEventAsync(@event);
+        await this.EmitEventAsync(new HandbookAddedEvent(_state.State.Name, typeof(HandbookRegistryGrain).FullName!, handBook));
     }
 
     public async Task UpdateHandbookAsync(HandbookNode handBook)
@@ -125,8 +124,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
         await Task.CompletedTask;
         
         // A null nodeName returns the whole handbook.
-        var handBook = GetHandbookNodeOrThrow(handBookName, nodeName, out _, out _);
-        return handBook.Map();
+        return GetHandbookNodeOrThrow(handBookName, nodeName, out _, out _).Map();
     }
 
     public async Task<string?> ReadHandbookNodeValueOrDefaultAsync(string handBookName, string nodeName)
@@ -134,8 +132,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
         await Task.CompletedTask;
         try
         {
-            var handBook = GetHandbookNodeOrThrow(handBookName, nodeName, out _, out _);
-            return handBook.Value;
+            return GetHandbookNodeOrThrow(handBookName, nodeName, out _, out _).Value;
         }
         catch
         {
@@ -154,8 +151,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
     public async Task DeleteHandbookAsync(string handBookName)
     {
         // Deleting an unknown handbook is a no-op, with no write and no event.
-        var removed = _state.State.Handbooks.RemoveAll(x => x.Name == handBookName) > 0;
-        if (removed)
+        if (_state.State.Handbooks.RemoveAll(x => x.Name == handBookName) > 0)
         {
             await _state.WriteStateAsync();
             await this.EmitEventAsync(new HandbookDeletedEvent(_state.State.Name, typeof(HandbookRegistryGrain).FullName!, handBookName));
@@ -166,8 +162,7 @@ public class HandbookRegistryGrain : Grain, IHandbookRegistryGrain
     {
         var nodeToDelete = GetHandbookNodeOrThrow(handBookName, nodeName, out _, out var parent);
         // With a null parent nothing is removed, so neither a write nor an event follows.
-        var removed = parent?.Children.Remove(nodeToDelete) == true;
-        if (removed)
+        if (parent?.Children.Remove(nodeToDelete) == true)
         {
             await _state.WriteStateAsync();
             await this.EmitEventAsync(new HandbookNodeDeletedEvent(_state.State.Name, typeof(HandbookRegistryGrain).FullName!, handBookName, nodeName));

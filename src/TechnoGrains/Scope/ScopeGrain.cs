@@ -313,11 +313,11 @@ public class ScopeGrain : Grain, IScopeGrain, IAsyncObserver<AlarmMessage>
         await alarmStream.OnNextAsync(alarmMessage);
         
         var activeAlarmsCount = _operativeState.State.ActiveAlarms.Count;
-        await SetEmbeddedVariable(ScopeState.ActiveAlarmsCountVarName, new Variant((double)activeAlarmsCount));
+        await SetEmbeddedVariable(ScopeState.ActiveAlarmsCountVarName, new Variant(activeAlarmsCount));
 
         // Uses the same active count as the variable above.
         var ticketedAlarmsCount = _operativeState.State.ActiveAlarms.Count;
-        await SetEmbeddedVariable(ScopeState.TicketedAlarmsCountVarName, new Variant((double)ticketedAlarmsCount));
+        await SetEmbeddedVariable(ScopeState.TicketedAlarmsCountVarName, new Variant(ticketedAlarmsCount));
     }
 
     /// <summary>

@@ -12,10 +12,10 @@ using Orleans.Streams;
 
 namespace Telvalor.Techno.TechnoGrains.Simulator;
 /// <summary>
-/// The stream namespace here must stay equal to SimulatorVariableStreamNamespace and to the name
-/// passed to the handler provider, or the grain will not receive its variable stream.
+/// The implicit subscription and the handler provider share one stream namespace, so the grain
+/// receives its variable stream.
 /// </summary>
-[ImplicitStreamSubscription("SimulatorVariableStream")]
+[ImplicitStreamSubscription(SimulatorVariableStreamNamespaceProvider.SimulatorVariableStreamNamespace)]
 public class SimulatorGrain(
     [PersistentState("State", "mainStateStore")] IPersistentState<SimulatorState> state,
     [PersistentState("operativeState", "TechnoOperativeState")]
@@ -54,7 +54,7 @@ public class SimulatorGrain(
         {
             if (IsCreated)
             {
-                await _handlerProvider.Initialize(() => _state, _operativeState, "SimulatorVariableStream");
+                await _handlerProvider.Initialize(() => _state, _operativeState, SimulatorVariableStreamNamespaceProvider.SimulatorVariableStreamNamespace);
                 if(State.Enabled)
                 {
                     _timer = RegisterTimer(GenerateValues, default!,
@@ -87,7 +87,7 @@ public class SimulatorGrain(
         await this.RegisterTechnoGrain(GrainFactory, State.Name, State.DisplayName, typeof(ISimulatorGrain), State.ParentTemplate);
 
         await this.EmitEventAsync(State.MapToCreatedEvent());
-        await _handlerProvider.Initialize(() => _state, _operativeState, "SimulatorVariableStream");
+        await _handlerProvider.Initialize(() => _state, _operativeState, SimulatorVariableStreamNamespaceProvider.SimulatorVariableStreamNamespace);
         if (State.Enabled)
         {
             _timer = RegisterTimer(GenerateValues, default!,

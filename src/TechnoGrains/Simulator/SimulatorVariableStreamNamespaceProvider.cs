@@ -5,8 +5,8 @@ namespace Telvalor.Techno.TechnoGrains.Simulator;
 public class SimulatorVariableStreamNamespaceProvider : IVariableStreamNamespaceProvider
 {
     /// <summary>
-    /// Must match the literal in SimulatorGrain's stream subscription attribute and the one used
-    /// when initializing handlers; a rename has to update all three.
+    /// Also used by SimulatorGrain's stream subscription attribute and when initializing its
+    /// handlers.
     /// </summary>
     public const string SimulatorVariableStreamNamespace = "SimulatorVariableStream";
 
