@@ -60,9 +60,7 @@ namespace Telvalor.Techno.AttributeRegistry
         public async Task<AttributeDefinition?> GetAttributeOrDefaultAsync(string name)
         {
             await Task.CompletedTask;
-            var data = _state.State.AvailableAttributes.FirstOrDefault(x => x.Name == name);
-
-            return data?.Map();
+            return _state.State.AvailableAttributes.FirstOrDefault(x => x.Name == name)?.Map();
         }
         
         public async Task DeleteAttributeAsync(string name)

@@ -191,10 +191,8 @@ namespace Telvalor.Techno.Derivation
         
         public override Task OnActivateAsync(CancellationToken cancellationToken)
         {
-            var primaryKey = this.GetPrimaryKey();
-
             // Only the single Guid.Empty instance may activate; any other key fails activation.
-            if (primaryKey != Guid.Empty)
+            if (this.GetPrimaryKey() != Guid.Empty)
                 throw new InvalidOperationException(
                     $"{nameof(DerivationGrain)} must be activated with Guid.Empty id");
             

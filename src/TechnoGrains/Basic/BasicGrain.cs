@@ -178,8 +178,8 @@ public class BasicGrain : Grain, IBasicGrain
         _state.ThrowIfStateIncorrect();
 
         // ToArray returns a snapshot, so callers never hold the live dictionary's values.
-        return Task.FromResult(
-            (IReadOnlyCollection<AlarmMessage>)_operativeState.State
+        return Task.FromResult<IReadOnlyCollection<AlarmMessage>>(
+            _operativeState.State
                 .ActiveAlarms.Values.ToArray()
         );
     }

@@ -270,8 +270,7 @@ public class ScopeGrain : Grain, IScopeGrain, IAsyncObserver<AlarmMessage>
         {
             return;
         }
-        var streamProvider = this.GetStreamProvider("StreamProvider");
-        var alarmStream = streamProvider.GetStream<AlarmMessage>(StreamId.Create("AlarmStream", Guid.Empty));
+        var alarmStream = this.GetStreamProvider("StreamProvider").GetStream<AlarmMessage>(StreamId.Create("AlarmStream", Guid.Empty));
         // When is reset to the forwarding time, and the original source is kept in
         // SourceTechnoName.
         var alarmMessage = new AlarmMessage
